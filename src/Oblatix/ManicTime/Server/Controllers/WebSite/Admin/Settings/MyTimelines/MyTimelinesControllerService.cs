@@ -1,0 +1,97 @@
+using Oblatix.ManicTime.Server.ServerTagging;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
+
+namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
+
+public class MyTimelinesControllerService
+{
+    private readonly ITimelineService _timelineService;
+    private readonly ServerTagTimelineService _serverTagTimelineService;
+    private readonly TagImportService _tagImportService;
+    private readonly TimelineLockService _timelineLockService;
+    private readonly IAuthorizationTokenAccessor _authorizationTokenAccessor;
+
+    public MyTimelinesControllerService(
+        ITimelineService timelineService,
+        ServerTagTimelineService serverTagTimelineService,
+        TagImportService tagImportService,
+        TimelineLockService timelineLockService,
+        IAuthorizationTokenAccessor authorizationTokenAccessor)
+    {
+        _timelineService = timelineService;
+        _serverTagTimelineService = serverTagTimelineService;
+        _tagImportService = tagImportService;
+        _timelineLockService = timelineLockService;
+        _authorizationTokenAccessor = authorizationTokenAccessor;
+    }
+
+    /// <summary>
+    /// Merges the source timeline's tags into its owner's server tag timeline, then deletes the
+    /// source. Each step holds only the lock on the timeline it changes, for up to ten seconds.
+    /// </summary>
+    public async Task MergeTimelineIntoServerTagTimelineAsync(string sourceTimelineKey, CancellationToken cancellationToken)
+    {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.EditTimelines);
+
+        var sourceTimeline = await _timelineService
+            .GetTimelineAsync(sourceTimelineKey)
+            .ConfigureAwait(false);
+
+        if (sourceTimeline == null)
+            throw new NotFoundException($"Timeline {sourceTimelineKey} not found!");
+
+        var serverTagTimeline = await _serverTagTimelineService
+            .GetServerTagTimelineAsync(sourceTimeline.OwnerId, cancellationToken)
+            .ConfigureAwait(false);
+
+        if (serverTagTimeline == null)
+            throw new OperationValidationException($"Server tag timeline for user {sourceTimeline.OwnerId} not found!");
+
+        // Merging a timeline into itself would import its tags and then delete the only copy, so
+        // the two keys must differ.
+        if (serverTagTimeline.TimelineKey == sourceTimeline.TimelineKey)
+        {
+            throw new OperationValidationException("Cannot merge same timeline!");
+        }
+
+        // The target is locked only while tags are imported and is released before the source is
+        // locked, so the two locks are never held together.
+        using (await _timelineLockService
+                   .LockTimelineForUpdateAsync(
+                        serverTagTimeline.TimelineKey,
+                        TimeSpan.FromSeconds(10),
+                        cancellationToken)
+                   .ConfigureAwait(false))
+        {
+            await _tagImportService
+                .ImportFromTimelineAsync(
+                    serverTagTimeline,
+                    sourceTimeline,
+                    TagMode.Merge,
+                    cancellationToken)
+                .ConfigureAwait(false);
+        }
+
+        // Runs only after the import has finished without throwing. If the import fails, the
+        // source timeline is kept.
+        using (await _timelineLockService
+                   .LockTimelineForUpdateAsync(
+                       sourceTimeline.TimelineKey,
+                       TimeSpan.FromSeconds(10),
+                       cancellationToken)
+                   .ConfigureAwait(false))
+        {
+            await _timelineService
+                .DeleteTimelineAsync(
+                    sourceTimeline.TimelineKey,
+                    "Merged into server tag timeline",
+                    null,
+                    cancellationToken)
+                .ConfigureAwait(false);
+        }
+    }
+}

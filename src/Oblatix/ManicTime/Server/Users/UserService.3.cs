@@ -1,0 +1,97 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.Logging;
+namespace Oblatix.ManicTime.Server.Users
+{
+    /// <summary>
+    /// User registry.
+    /// </summary>
+    public partial class UserService : IUserService
+    {
+        /// <summary>
+        /// Changed user email
+        /// </summary>
+        public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
+        {
+            using var _ = Profiler.Task("UserService.ChangeUserEmailAsync");
+            ServerUser[] users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken).ConfigureAwait(false);
+            ServerUser toUpdate = users.SingleOrDefault();
+            if (toUpdate == null)
+                throw new NotFoundException(String.Format("User with id {0} could not be found.", userId));
+            
+            switch (toUpdate.UserType)
+            {
+                case "ManicTime":
+                    toUpdate = toUpdate.Update(email, toUpdate.Name, email, null);
+                    break;
+                case "Windows":
+                    toUpdate = toUpdate.Update(toUpdate.Username, toUpdate.DisplayName, toUpdate.UserKey, email);
+                    break;
+                default:
+                    throw new UserNotFoundException();
+            }
+         
+            if(toUpdate.Password != null)
+                toUpdate = toUpdate.ResetPasswordHard(toUpdate.Password, TripleDesCipher.Encrypt(_tokenGenerator.Generate()), TripleDesCipher.Encrypt(_tokenGenerator.Generate()));
+            
+            await _userDatabase.SaveAsync(toUpdate, CancellationToken.None).ConfigureAwait(false);
+            _logger.LogInformation("User updated: " + toUpdate.UserId + "," + toUpdate.UserKey+ "," +toUpdate.Username);
+        }
+        
+        /// <inheritdoc /> 
+        public async Task<bool> CanUserAsync(int currentUserId, ServerUser user, ServerUserOperation serverUserOperation, CancellationToken cancellationToken)
+        {
+            UsersAllowedOperationsBuilder usersOperationBuilder = new UsersAllowedOperationsBuilder(
+                new UserAllowedOperationsBuilder(_globalAppSettings.GetSnapshot().AuthenticationType(), currentUserId, await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false)));
+            
+            var isAllowed = usersOperationBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
+            
+            return isAllowed;
+        }
+
+        /// <inheritdoc />
+        public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+        {
+            using var _ = Profiler.Task("UserService.CreateUserAsync");
+            
+            var indexableUser = (ManicTimeUser) manicTimeUser;
+
+            if (string.IsNullOrEmpty(indexableUser.LockSecret) || string.IsNullOrEmpty(indexableUser.Username) || !indexableUser.ValidateEmail())
+                throw new ArgumentException("CreateUser arguments are invalid or missing.");
+            
+            var newUser = ServerUser.CreateNew(
+                "ManicTime",
+                indexableUser.UserKey,
+                indexableUser.Username,
+                indexableUser.DisplayName,
+                null,
+                null,
+                null,
+                null,
+                TripleDesCipher.Encrypt(indexableUser.LockSecret),
+                1,
+                null
+            );
+
+            if (!await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false))
+                newUser = newUser.Archive();
+
+            return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
+        }
+
+        /// <inheritdoc />
+        public async Task<ServerUser> DeactivateUserAsync(ServerUser serverUser, CancellationToken cancellationToken)
+        {
+            ServerUser[] serverUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(serverUser.UserType, serverUser.UserKey), cancellationToken).ConfigureAwait(false);
+            ServerUser existingUser = serverUsers.SingleOrDefault();
+            if (existingUser == null)
+                return null;
+            ServerUser deactivatedUser = existingUser.Deactivate();
+            return await _userDatabase.SaveAsync(deactivatedUser, cancellationToken).ConfigureAwait(false);
+        }
+    }
+}

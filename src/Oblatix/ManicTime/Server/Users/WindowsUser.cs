@@ -1,0 +1,63 @@
+using System;
+using System.DirectoryServices.AccountManagement;
+using System.Runtime.Versioning;
+using System.Security.Principal;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Users
+{
+    /// <summary>
+    /// A Windows account identified by its SID string. Details are loaded lazily through the
+    /// supplied lookup.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    public class WindowsUser : IUserSource
+    {
+        private readonly Func<string, CancellationToken, Task<UserDetails>> _getUserDetailsBySidAsync;
+
+        public string UserType => "Windows";
+
+        public string UserKey { get; }
+
+        public string Username { get; }
+
+        public WindowsUser(string securityId, string username, Func<string, CancellationToken, Task<UserDetails>> getUserDetailsBySidAsync = null)
+        {
+            UserKey = securityId;
+            Username = username;
+            _getUserDetailsBySidAsync = getUserDetailsBySidAsync;
+        }
+
+        public static WindowsUser Create(WindowsIdentity windowsIdentity, Func<string, CancellationToken, Task<UserDetails>> getUserDetailsBySidAsync = null)
+        {
+            if (windowsIdentity == null)
+                throw new ArgumentNullException(nameof(windowsIdentity));
+
+            // Anonymous identities have no SID, so no UserKey could be formed.
+            if (windowsIdentity.User == null)
+                throw new ArgumentException("Cannot create anonymous windows user.", nameof(windowsIdentity));
+
+            return new WindowsUser(windowsIdentity.User.ToString(), windowsIdentity.Name, getUserDetailsBySidAsync);
+        }
+
+        /// <summary>
+        /// Returns null instead of throwing when the timeout wins. It also returns null when the
+        /// caller cancels, since the cancelled delay completes first.
+        /// </summary>
+        public async Task<UserDetails> GetUserDetailsAsync(TimeSpan timeout, CancellationToken cancellationToken)
+        {
+            using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var task = _getUserDetailsBySidAsync(UserKey, cancellationTokenSource.Token);
+            // The timeout is truncated to whole milliseconds. For example, 30 s becomes 30000.
+            if (task != await Task.WhenAny(task, Task.Delay((int)timeout.TotalMilliseconds, cancellationTokenSource.Token)).ConfigureAwait(false))
+            {
+                return null;
+            }
+
+            return await task.ConfigureAwait(false);
+        }
+    }
+}
