@@ -118,6 +118,8 @@ public class WebHostController
             
             _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments).Configure();
             _webHost = _serviceProvider.GetRequiredService<IWebHost>();
+            _startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
+            _startupServiceController.StartAllServicesAsync(CancellationToken.None).Wait();
             
             _webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
             

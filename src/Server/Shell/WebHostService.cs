@@ -29,7 +29,7 @@ public class WebHostService : ServiceBase
         {
             try
             {
-                _webHostController.Start(_cancellationTokenSource.Token);
+                _webHostController.Initialize<Startup>(Oblatix.ManicTime.Server.ServerStartupArguments.Parse(args), [], start: true);
             }
             catch (Exception ex)
             {

@@ -1,0 +1,12 @@
+namespace Oblatix.ManicTime.Shared;
+
+public enum HostEnvironmentType
+{
+    Console,
+    WindowsService,
+}
+
+public static class HostEnvironment
+{
+    public static HostEnvironmentType Type { get; set; } = HostEnvironmentType.Console;
+}

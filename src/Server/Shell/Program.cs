@@ -1,0 +1,49 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.ServiceProcess;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Logging;
+
+namespace Server.Shell;
+
+public static class Program
+{
+    public static void Main(string[] args)
+    {
+        var arguments = ServerStartupArguments.Parse(args);
+        var settings = new GlobalAppSettings(arguments.SettingsFile);
+        CipherKeyLoader.LoadKey();
+        CipherKeyLoader.LoadIv();
+
+        var fileLoggerWriter = new FileLoggerWriter(settings.GetSnapshot().LogsDir());
+        ApplicationLog.Initialize(fileLoggerWriter);
+        var appTime = Stopwatch.StartNew();
+        var controller = new WebHostController(settings, fileLoggerWriter, () => appTime.Elapsed);
+
+        if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
+        {
+            HostEnvironment.Type = HostEnvironmentType.WindowsService;
+            ServiceBase.Run(new WebHostService(controller));
+            return;
+        }
+
+        var stopReason = new TaskCompletionSource<string>();
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            stopReason.TrySetResult("Ctrl+C");
+        };
+        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+        {
+            context.Cancel = true;
+            stopReason.TrySetResult("SIGTERM");
+        });
+
+        var url = controller.Initialize<Startup>(arguments, [], start: true);
+        Console.WriteLine("Listening on " + url);
+        controller.Stop(stopReason.Task.Result);
+        controller.Shutdown();
+    }
+}

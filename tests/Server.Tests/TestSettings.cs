@@ -1,0 +1,19 @@
+using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Server.Tests;
+
+/// <summary>A settings file in a new temporary folder, listening on a free port of 127.0.0.1.</summary>
+internal static class TestSettings
+{
+    public static GlobalAppSettings Create(object? values = null)
+    {
+        var dir = Directory.CreateTempSubdirectory("server-tests-").FullName;
+        var json = JObject.FromObject(new { server = new { url = "http://127.0.0.1:0" } });
+        if (values != null)
+            json.Merge(JObject.FromObject(values));
+        var file = Path.Combine(dir, "settings.json");
+        File.WriteAllText(file, json.ToString());
+        return new GlobalAppSettings(file);
+    }
+}
