@@ -68,5 +68,13 @@ internal static class Base32Codec
         return byteValue;
     }
 
+    /// <summary>
+    /// Each character of a key part as its value in the key alphabet; a character outside it throws
+    /// </summary>
+    public static byte[] xdn(string keyPart) =>
+        keyPart.Select(c => KeyStore.KeyAlphabet.IndexOf(char.ToUpperInvariant(c)) is var i and >= 0
+            ? (byte)i
+            : throw new ArgumentException($"Character '{c}' is not in the key alphabet", nameof(keyPart))).ToArray();
+
     #endregion
 }

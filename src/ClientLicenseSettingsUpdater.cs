@@ -21,9 +21,9 @@ internal class ClientLicenseSettingsUpdater
     public async Task UpdateLicenseAsync(LicenseKey license, CancellationToken ct = default)
     {
         // Only registered licences are checked; other kinds are saved without validation.
-        if (license.Kind == LicenseKind.Registered)
+        if (license.Kind == LicenseKind.Licensed)
         {
-            var validLicense = this._licenseValidator.Validate(license.Name, license.Code);
+            var validLicense = this._licenseValidator.GetLicenseStatus(license.Name, license.Code);
             if (validLicense is null)
             {
                 throw new InvalidOperationException("Somehow lost the valid role");

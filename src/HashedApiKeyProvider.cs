@@ -24,7 +24,7 @@ class HashedApiKeyProvider : IWebCatApiKeyProvider
     public async Task<string?> GetApiKeyAsync()
     {
         var configuration = _licenseResolver.Resolve();
-        if (configuration == null || configuration.Options.IsDisabled)
+        if (configuration == null || configuration.Options.HalfDayAllowed)
         {
             return null;
         }
@@ -38,6 +38,6 @@ class HashedApiKeyProvider : IWebCatApiKeyProvider
 
         // The result is the Base64 of the MD5 hash of the scope key's UTF-8 bytes. It is always 24
         // characters, because 16 bytes become 24 Base64 characters.
-        return Convert.ToBase64String(_hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(configuration.Scope.Key)));
+        return Convert.ToBase64String(_hashAlgorithm.ComputeHash(Encoding.UTF8.GetBytes(configuration.Scope.Code)));
     }
 }

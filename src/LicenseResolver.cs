@@ -39,7 +39,7 @@ internal class LicenseResolver
             return ConfigurationPair.Default;
         }
 
-        var settings = _licenseValidator.Validate(licenseKey.Name, licenseKey.Code);
+        var settings = _licenseValidator.GetLicenseStatus(licenseKey.Name, licenseKey.Code);
         if (settings == null)
         {
             return null;

@@ -17,3 +17,10 @@ internal static class TestSettings
         return new GlobalAppSettings(file);
     }
 }
+
+/// <summary>The program's own container over test settings.</summary>
+internal static class TestContainer
+{
+    public static IServiceProvider Create(GlobalAppSettings settings) =>
+        Oblatix.ManicTime.Server.AutofacConfiguratorFactory.Create(settings, new Oblatix.ManicTime.Server.ServerStartupArguments()).Configure();
+}

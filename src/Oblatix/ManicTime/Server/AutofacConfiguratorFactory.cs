@@ -1,8 +1,13 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
 
@@ -33,6 +38,14 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<StorageConfigurationStartupService>().AsSelf().As<IStartupService>().SingleInstance();
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<DocumentDatabase>().SingleInstance();
+        builder.Populate(new ServiceCollection().AddLogging(logging => logging.AddProvider(new FileLoggerWriter(_settings.GetSnapshot().LogsDir()))));
+        builder.RegisterModule<AutofacRegistrationModule>();
+        builder.RegisterModule<LicensingModule>();
+        builder.RegisterType<DocumentVersionSigner>().SingleInstance();
+        if (_settings.GetSnapshot().MultitenancyEnabled())
+            builder.RegisterType<CloudWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+        else
+            builder.RegisterType<HashedApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
         return new AutofacServiceProvider(builder.Build());
     }
 }

@@ -23,6 +23,15 @@ public class GlobalAppSettings
 
     public IGlobalAppSettingsSnapshot GetSnapshot() => new GlobalAppSettingsSnapshot(this, _data, []);
 
+    /// <summary>The given scopes, innermost last, over the global one unless scopesOnly.</summary>
+    public IGlobalAppSettingsSnapshot GetSnapshot(SettingsScope[]? scopes, bool scopesOnly) => new GlobalAppSettingsSnapshot(this, _data, scopes ?? [], scopesOnly);
+
+    /// <summary>The global scope of a tenant; null is the server's own.</summary>
+    public IGlobalAppSettingsSnapshot GetSnapshotForGlobalScope(string? tenantId, bool scopesOnly) =>
+        GetSnapshot(tenantId == null ? null : [new SettingsScope("Tenant", tenantId)], scopesOnly);
+
+    public Task<GlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default) => GetUpdaterAsync(null, cancellationToken);
+
     public async Task<GlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[]? scopes = null, CancellationToken cancellationToken = default)
     {
         await _updateLock.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -87,12 +96,14 @@ public class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
 {
     protected readonly JObject Data;
     protected readonly SettingsScope[] Scopes;
+    private readonly bool _scopesOnly;
 
-    internal GlobalAppSettingsSnapshot(GlobalAppSettings settings, JObject data, SettingsScope[] scopes)
+    internal GlobalAppSettingsSnapshot(GlobalAppSettings settings, JObject data, SettingsScope[] scopes, bool scopesOnly = false)
     {
         BaseDir = Path.GetDirectoryName(settings.FilePath)!;
         Data = data;
         Scopes = scopes;
+        _scopesOnly = scopesOnly;
     }
 
     public string BaseDir { get; }
@@ -105,7 +116,7 @@ public class GlobalAppSettingsSnapshot : IGlobalAppSettingsSnapshot
                 return token.ToObject<T>();
         }
 
-        return Find(Data, key) is { Type: not JTokenType.Null } value ? value.ToObject<T>() : default;
+        return !_scopesOnly && Find(Data, key) is { Type: not JTokenType.Null } value ? value.ToObject<T>() : default;
     }
 
     protected JObject? ScopeObject(SettingsScope? scope, bool create)
