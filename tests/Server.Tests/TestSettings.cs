@@ -21,6 +21,10 @@ internal static class TestSettings
 /// <summary>The program's own container over test settings.</summary>
 internal static class TestContainer
 {
-    public static IServiceProvider Create(GlobalAppSettings settings) =>
-        Oblatix.ManicTime.Server.AutofacConfiguratorFactory.Create(settings, new Oblatix.ManicTime.Server.ServerStartupArguments()).Configure();
+    public static IServiceProvider Create(GlobalAppSettings settings)
+    {
+        CipherKeyLoader.LoadKey();
+        CipherKeyLoader.LoadIv();
+        return Oblatix.ManicTime.Server.AutofacConfiguratorFactory.Create(settings, new Oblatix.ManicTime.Server.ServerStartupArguments()).Configure();
+    }
 }

@@ -2,14 +2,27 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Multitenancy;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
+using Oblatix.ManicTime.Server.Screenshots;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Screenshots;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
 
 namespace Oblatix.ManicTime.Server;
 
@@ -46,6 +59,24 @@ public class AutofacConfiguratorFactory
             builder.RegisterType<CloudWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
         else
             builder.RegisterType<HashedApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
+        builder.RegisterInstance(TimeProvider.System);
+        builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+        builder.RegisterType<UserService>().AsSelf().As<IUserService>().SingleInstance();
+        builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
+        builder.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().SingleInstance();
+        builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+        builder.RegisterType<ServerRoleDatabase>().SingleInstance();
+        builder.RegisterType<TeamDatabase>().SingleInstance();
+        builder.RegisterType<LeaveService>().SingleInstance();
+        builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
+        builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
+        builder.RegisterType<NotificationService>().SingleInstance();
+        builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
+        builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
+        builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+        builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+        builder.RegisterType<PasswordHasher>().SingleInstance();
+        builder.RegisterType<TokenGenerator>().SingleInstance();
         return new AutofacServiceProvider(builder.Build());
     }
 }

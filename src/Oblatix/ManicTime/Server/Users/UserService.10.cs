@@ -73,7 +73,7 @@ public partial class UserService : IUserService
 	{
 		using var _ = Profiler.Task();
 
-		var windowsUserId = new WindowsUserId(user.UserIdentifier);
+		var windowsUserId = new WindowsUserId(user.UserKey);
 		var windowsUser = new WindowsUser(windowsUserId);
 
 		var details = await windowsUser.GetUserDetailsAsync();
@@ -85,7 +85,7 @@ public partial class UserService : IUserService
 
 		var updatedUser = user with
 		{
-			Name = details.Name,
+			DisplayName = details.Name,
 			Email = details.Email,
 			Title = details.Title,
 			Department = details.Department,
@@ -130,7 +130,7 @@ public partial class UserService : IUserService
 	{
 		using var _ = Profiler.Task();
 
-		var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken)
+		var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken)
 			.ConfigureAwait(false))
 			.SingleOrDefault();
 

@@ -13,109 +13,6 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-        {
-            var realUser = await GetServerUserAsync(manicTimeUser.UserId, cancellationToken);
-            // to prevent calling this function from an active session/login
-            if (realUser.Authority == Authority.Anonymous)
-            {
-                await SetPasswordResetSecretAsync(realUser);
-            }
-            return realUser;
-        }
-
-        public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-        {
-            var realUser = await GetServerUserAsync(manicTimeUser.UserId, cancellationToken);
-            // to prevent calling this function from an active session/login
-            if (realUser.Authority == Authority.Anonymous)
-            {
-                // Both secrets must be non-null before comparing, because Encoding.UTF8.GetBytes
-                // throws ArgumentNullException on a null string.
-                if (realUser.PasswordResetSecret != null && manicTimeUser.PasswordResetSecret != null
-                    && PasswordResetSecretsMatch(realUser.PasswordResetSecret, manicTimeUser.PasswordResetSecret))
-                {
-                    // The stored secret is handled before the new password is written; keep this
-                    // order when changing the flow.
-                    await SetPasswordResetSecretAsync(realUser);
-                    await SetPasswordAsync(realUser, manicTimeUser.Password);
-                }
-                else if(realUser.PasswordResetSecret != null || manicTimeUser.PasswordResetSecret != null)
-                {
-                    Log.Warning(CultureInfo.InvariantCulture, "Password reset failed for user {UserId}: Reset secret in database does not match the proposed one", realUser.Id);
-                }
-            }
-            return realUser;
-        }
-
-        public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-        {
-            var realUser = await GetServerUserAsync(manicTimeUser.UserId, cancellationToken);
-            // to prevent calling this function from an active session/login
-            if (realUser.Authority == Authority.Anonymous)
-            {
-                if (realUser.PasswordResetSecret != null && manicTimeUser.PasswordResetSecret != null
-                    && PasswordResetSecretsMatch(realUser.PasswordResetSecret, manicTimeUser.PasswordResetSecret))
-                {
-                    await SetPasswordResetSecretAsync(realUser);
-                    await SetPasswordAsync(realUser, manicTimeUser.Password);
-                }
-                else if(realUser.PasswordResetSecret != null || manicTimeUser.PasswordResetSecret != null)
-                {
-                    Log.Warning(CultureInfo.InvariantCulture, "Password reset failed for user {UserId}: Reset secret in database does not match the proposed one", realUser.Id);
-                }
-            }
-            return realUser;
-        }
-
-        private static bool PasswordResetSecretsMatch(string stored, string proposed)
-        {
-            // Comparison time does not depend on how many leading bytes match. Secrets of
-            // different lengths return false at once.
-            return CryptographicOperations.FixedTimeEquals(
-                Encoding.UTF8.GetBytes(stored), Encoding.UTF8.GetBytes(proposed));
-        }
-
-        public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
-        {
-            var user = (await GetServerUserAsync(userId, cancellationToken));
-            user.Email = email;
-            await UpdateServerUserAsync(user, cancellationToken);
-        }
-
-        public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-        {
-            await using var db = await GetManicTimeDatabaseAsync(cancellationToken);
-            // datediff counts hour boundaries crossed, not elapsed hours. A secret made at 09:50
-            // is first selected at 10:00 the next day (25 boundaries), not at 09:50.
-            var expired =
-                await db.QueryLazyAsync<ServerUserData>(
-                    $"select Id from ServerUsers where datediff(hour, PasswordResetSecretGeneratedTime, getutcdate()) > 24 and PasswordResetSecretGeneratedTime is not null",
-                    cancellationToken);
-
-            // Runs with at most 10 users processed at once. Each user is fetched again and saved
-            // separately.
-            await expired.AsyncParallelForEach(async id =>
-            {
-                try
-                {
-                    var user = await GetServerUserAsync(id.Id, cancellationToken);
-                    user.PasswordResetSecret = null;
-                    await UpdateServerUserAsync(user, cancellationToken);
-                }
-                catch (ArgumentNullException e)
-                {
-                    Log.Information(e, "can't remove expired password resets because the user was removed already");
-                }
-            }, cancellationToken, 10);
-        }
-
-        public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)
-        {
-            var user = await GetServerUserAsync(userId, cancellationToken);
-            user.MailError = mailError;
-            await UpdateServerUserAsync(user, cancellationToken);
-        }
 
         public IUserSource CreateUserSource(string username, string displayName = null, string password = null, string token = null,
             string cookieSecret = null, string lockSecret = null, string passwordResetSecret = null)
@@ -126,7 +23,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken)
         {
-            var user = await GetServerUserAsync(serverUser.Id, cancellationToken);
+            var user = await GetServerUserAsync(serverUser.UserId, cancellationToken);
             // Anonymous users come back unchanged. Nothing is revoked or saved for them.
             if (IsAnonymous(user))
                 return user;
@@ -140,7 +37,7 @@ namespace Oblatix.ManicTime.Server.Users
         {
             await Init(cancellationToken);
             var allUsers = await GetServerUsersAsync(cancellationToken);
-            var limit = await _licenseRepository.GetLicenseLimitForActiveUser();
+            var limit = _licenseReader.Resolve()?.Options.DayLimit ?? 1;
             // True while active, non-deleted users do not exceed the limit. With 10 such users and
             // a limit of 10 it is still true.
             var usersCount = allUsers.Where(s => s.Active).Where(s => !s.Deleted).Count();
@@ -166,7 +63,7 @@ namespace Oblatix.ManicTime.Server.Users
                     Team = team, Index = index
                 })
                 .ToDictionary(a => a.Team, a => a.Index);
-            var rolesIndex = _serverRoleRepository.List()
+            var rolesIndex = _serverRoleDatabase.List()
                 .Select((role, index) => new
                 {
                     Role = role, Index = index
@@ -179,7 +76,7 @@ namespace Oblatix.ManicTime.Server.Users
                 var operations = SetOperations(limitReached, cancellationToken, user, allUsers, teamIndex, rolesIndex,
                     serverUser);
                 // Keyed by user Id. A user passed twice keeps the set from its last occurrence.
-                result[serverUser.Id] = operations.Where(o => o.Allowed).Select(o => o.Operation).ToHashSet();;
+                result[serverUser.UserId] = operations.Where(o => o.Allowed).Select(o => o.Operation).ToHashSet();;
             }
 
             return result;
@@ -201,7 +98,7 @@ namespace Oblatix.ManicTime.Server.Users
                     Team = team, Index = index
                 })
                 .ToDictionary(a => a.Team, a => a.Index);
-            var rolesIndex = _serverRoleRepository.List()
+            var rolesIndex = _serverRoleDatabase.List()
                 .Select((role, index) => new
                 {
                     Role = role, Index = index
@@ -213,28 +110,6 @@ namespace Oblatix.ManicTime.Server.Users
             // Builds the same inputs as GetAllowedOperationsAsync for one user, so both answer
             // alike for the same pair of users.
             return operations.Where(o => o.Allowed).Select(o => o.Operation).Contains(serverUserOperation);
-        }
-
-        private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
-        {
-            // remove user from roles
-            await _serverRoleRepository.RemoveUserFromAllRolesAsync(user);
-            // remove user from teams
-            var allTeams = await _serverTeamRepository.ListAsync();
-            // Every team on the server is visited, not only those listing the user, so a
-            // membership is cleared wherever it exists.
-            await allTeams.AsyncParallelForEach(async team => { await _serverTeamRepository.RemoveUserFromTeamAsync(user, team); }, cancellationToken);
-            // remove user's teams
-            var allParticipatedTeams = await _serverTeamRepository.ListAsync(user);
-            await allParticipatedTeams.AsyncParallelForEach(async team => { await _serverTeamRepository.RemoveMemberFromTeamAsync(user, team); }, cancellationToken);
-            // remove user connected sessions
-            await _serverUserSessionRepository.RemoveUserConnectedSessionsAsync(user);
-            // remove sharings
-            var allShareables = _sharingService.ListShareables();
-            // Every shareable is visited, since the user may be a recipient of any of them.
-            await allShareables.AsyncParallelForEach(async shareablt => { await _sharingService.RemoveUserFromShareableAsync(user, shareablt); }, cancellationToken);
-            // remove user my sharings (his teammates settings)
-            await _sharingService.RemoveAllSharingsQueryAsync(user);
         }
 
         private async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
@@ -276,5 +151,42 @@ DELETE FROM CustomWorkTimeSettings WHERE UserId = @UserId;
                 InsufficientPermissionMessages(), CommandType.Text);
             await db.ExecuteInTransactionAsync();
         }
+
+        private readonly Oblatix.ManicTime.Shared.StartupServices.StorageConfigurationStartupService _storage;
+
+        /// <summary>Loads the server roles that the operation checks list.</summary>
+        private Task Init(CancellationToken cancellationToken) => _serverRoleDatabase.InitAsync(cancellationToken);
+
+        private Task<ServerUser[]> GetServerUsersAsync(CancellationToken cancellationToken) => _userDatabase.GetAllUsersAsync(cancellationToken);
+
+        /// <summary>The user with that id; a missing user throws ArgumentNullException.</summary>
+        private async Task<ServerUser> GetServerUserAsync(int userId, CancellationToken cancellationToken) =>
+            (await _userDatabase.GetUsersAsync(cancellationToken, userId).ConfigureAwait(false)).SingleOrDefault()
+            ?? throw new ArgumentNullException(nameof(userId), $"User with id {userId} could not be found.");
+
+        private Task UpdateServerUserAsync(ServerUser user, CancellationToken cancellationToken) => _userDatabase.SaveAsync(user, cancellationToken);
+
+        /// <summary>A user without a key stands for no one.</summary>
+        private static bool IsAnonymous(ServerUser user) => string.IsNullOrEmpty(user.UserKey);
+
+        /// <summary>Drops the user's token and cookie secret, so its sessions end.</summary>
+        private static Task RevokeUserSessionAsync(ServerUser user)
+        {
+            user.Token = null;
+            user.CookieSecret = null;
+            return Task.CompletedTask;
+        }
+
+        /// <summary>Each operation on the user, and whether the current user may do it.</summary>
+        private IEnumerable<(ServerUserOperation Operation, bool Allowed)> SetOperations(bool isUserCountBelowLicenseLimit, CancellationToken cancellationToken,
+            ServerUser currentUser, List<ServerUser> allUsers, Dictionary<int, int> teamIndex, Dictionary<Oblatix.ManicTime.Server.Security.ServerRoles.ServerRole, int> rolesIndex, ServerUser user)
+        {
+            var allowed = new UserAllowedOperationsBuilder(_globalAppSettings.GetSnapshot().AuthenticationType(), currentUser.UserId, isUserCountBelowLicenseLimit).GetAllowedOperations(user);
+            return Enum.GetValues<ServerUserOperation>().Select(operation => (operation, allowed.Contains(operation)));
+        }
+
+        private Task<DataBase.SqlDatabase> GetManicTimeDatabaseAsync(CancellationToken cancellationToken) => DataBase.SqlDatabase.OpenAsync(_storage, cancellationToken);
+
+        private static string[] InsufficientPermissionMessages() => ["The server's database refused the change: its file is read-only or locked."];
     }
 }

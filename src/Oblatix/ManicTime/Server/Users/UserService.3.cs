@@ -26,7 +26,7 @@ namespace Oblatix.ManicTime.Server.Users
             switch (toUpdate.UserType)
             {
                 case "ManicTime":
-                    toUpdate = toUpdate.Update(email, toUpdate.Name, email, null);
+                    toUpdate = toUpdate.Update(email, toUpdate.DisplayName, email, null);
                     break;
                 case "Windows":
                     toUpdate = toUpdate.Update(toUpdate.Username, toUpdate.DisplayName, toUpdate.UserKey, email);
@@ -51,36 +51,6 @@ namespace Oblatix.ManicTime.Server.Users
             var isAllowed = usersOperationBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
             
             return isAllowed;
-        }
-
-        /// <inheritdoc />
-        public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-        {
-            using var _ = Profiler.Task("UserService.CreateUserAsync");
-            
-            var indexableUser = (ManicTimeUser) manicTimeUser;
-
-            if (string.IsNullOrEmpty(indexableUser.LockSecret) || string.IsNullOrEmpty(indexableUser.Username) || !indexableUser.ValidateEmail())
-                throw new ArgumentException("CreateUser arguments are invalid or missing.");
-            
-            var newUser = ServerUser.CreateNew(
-                "ManicTime",
-                indexableUser.UserKey,
-                indexableUser.Username,
-                indexableUser.DisplayName,
-                null,
-                null,
-                null,
-                null,
-                TripleDesCipher.Encrypt(indexableUser.LockSecret),
-                1,
-                null
-            );
-
-            if (!await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false))
-                newUser = newUser.Archive();
-
-            return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
         }
 
         /// <inheritdoc />

@@ -2,7 +2,6 @@ using System.Collections.Frozen;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 
-using Oblatix.ManicTime.Server.AppSettings;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
@@ -28,7 +27,7 @@ public partial class UserService : IUserService
             authenticationType, currentUserId, isUserCountBelowLicenseLimit));
 
         // ToDictionary throws if two users share a UserId.
-        return users.ToDictionary(u => u.UserId, u => usersOperationBuilder.GetUserAllowedOperation(u));
+        return users.ToDictionary(u => u.UserId, u => usersOperationBuilder.GetAllowedOperations(u));
     }
 
     public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
@@ -83,7 +82,7 @@ public partial class UserService : IUserService
         else if (dbUser.Username != (userSource.Username ?? ""))
         {
             // Update username if it has changed to match the user source
-            dbUser = await _userDatabase.SaveAsync(dbUser.Update(username: userSource.Username ?? "", name: dbUser.Name, userKey: dbUser.UserKey), cancellationToken).ConfigureAwait(false);
+            dbUser = await _userDatabase.SaveAsync(dbUser.Update(username: userSource.Username ?? "", name: dbUser.DisplayName, userKey: dbUser.UserKey), cancellationToken).ConfigureAwait(false);
         }
 
         return new GetOrCreateUserResult(dbUser, createNew: true);

@@ -1,12 +1,10 @@
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Productivity;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.TimeProviders;
-using Oblatix.ManicTime.Shared.Timeline;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.AspNetCore.Http;
 using System;
@@ -47,24 +45,24 @@ namespace Oblatix.ManicTime.Server.Users
         /// </summary>
         public async Task RemoveUserFromAllTeamsAsync(ServerUser user, CancellationToken cancellationToken = default)
         {
-            using IDisposable profilerScope = Profiler.TaskWithId(user.Id);
+            using IDisposable profilerScope = Profiler.TaskWithId(user.UserId);
             {
-                await UpdateProductivitySettingsAndUserAveragesExclusion(user.Id, cancellationToken).ConfigureAwait(false);
+                await UpdateProductivitySettingsAndUserAveragesExclusion(user.UserId, cancellationToken).ConfigureAwait(false);
                 AnnualLeave[] leaves = await _annualLeaveDatabase
-                    .GetAsync(Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves.Queries.AnnualLeaveDatabaseQuery.ByUserId(user.Id), cancellationToken)
+                    .GetAsync(Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves.Queries.AnnualLeaveDatabaseQuery.ByUserId(user.UserId), cancellationToken)
                     .ConfigureAwait(false);
                 foreach (var leave in leaves)
                     await _annualLeaveDatabase
                         .DeleteAsync(leave.Id, cancellationToken)
                         .ConfigureAwait(false);
-                AssignmentUpdater updater = await _assignmentUpdaterDatabase.GetAsync(cancellationToken).ConfigureAwait(false);
-                Team[] teams = await _teamsDatabase.GetAsync(TeamDatabaseQuery.Empty, cancellationToken).ConfigureAwait(false);
+                AssignmentUpdater updater = await _assignmentUpdaterFactory.CreateAsync(cancellationToken).ConfigureAwait(false);
+                Team[] teams = await _teamDatabase.GetAsync(TeamDatabaseQuery.Empty, cancellationToken).ConfigureAwait(false);
                 foreach (var team in teams)
                 {
                     // The filter does not depend on the current team, so the same assignment
                     // mappings are rewritten once per team.
                     ImmutableDictionary<Assignment, TimelineMappings> teamAssignmentsWithUserId = updater.Data.AssignmentCategoryMappings
-                        .Where(a => a.Value.UsersCategoryRuleMappings.Values.Any(u => u.Any(u => u.UserId == user.Id))).ToImmutableDictionary();
+                        .Where(a => a.Value.UsersCategoryRuleMappings.Values.Any(u => u.Any(u => u.UserId == user.UserId))).ToImmutableDictionary();
                     foreach (var tw in teamAssignmentsWithUserId)
                     {
                         Assignment assignment = tw.Key;
@@ -72,18 +70,33 @@ namespace Oblatix.ManicTime.Server.Users
                         // Keeps only entries that contain at least one rule for a different user.
                         // An entry whose rules all belong to the removed user is dropped.
                         ImmutableDictionary<long, ImmutableArray<CategoryRule>> filteredUsers = timeline.UsersCategoryRuleMappings
-                            .Where(a => a.Value.Any(r => r.UserId != user.Id)).ToImmutableDictionary();
+                            .Where(a => a.Value.Any(r => r.UserId != user.UserId)).ToImmutableDictionary();
                         await updater.AddOrUpdateAsync(assignment.UniqueName, timeline.WithCategoryRuleMappings(filteredUsers), cancellationToken)
                             .ConfigureAwait(false);
                     }
-                    Team? teamToSave = team.RemoveUserIdFromTeam(user.Id);
+                    Team? teamToSave = team.RemoveMember(user.UserId);
                     // A null result is skipped, so that team is not saved.
                     if (teamToSave is null) continue;
-                    await _teamsDatabase.SaveAsync(teamToSave, cancellationToken).ConfigureAwait(false);
+                    await _teamDatabase.SaveAsync(teamToSave, cancellationToken).ConfigureAwait(false);
                 }
                 // Runs after all team changes have been saved.
-                IGlobalAppSettingsUpdater globalAppSettingsUpdater = await _globalAppSettingsDatabase.GetForUpdateAsync(cancellationToken).ConfigureAwait(false);
-                await globalAppSettingsUpdater.Update(cancellationToken).ConfigureAwait(false);
+                using var globalAppSettingsUpdater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false);
+                await globalAppSettingsUpdater.CommitAsync(cancellationToken).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Takes the user out of the productivity settings' list of users left out of the
+        /// averages ("productivity.userAveragesExclusion").
+        /// </summary>
+        private async Task UpdateProductivitySettingsAndUserAveragesExclusion(int userId, CancellationToken cancellationToken)
+        {
+            using var updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(cancellationToken).ConfigureAwait(false);
+            var excluded = updater.Get<int[]>("productivity.userAveragesExclusion") ?? [];
+            if (excluded.Contains(userId))
+            {
+                updater.Set("productivity.userAveragesExclusion", excluded.Where(id => id != userId).ToArray());
+                await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
             }
         }
     }

@@ -1,23 +1,16 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Common.Identity;
-using Oblatix.ManicTime.Server.Authentication;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.Leaves;
 using Oblatix.ManicTime.Server.Licensing;
-using Oblatix.ManicTime.Server.Localization;
 using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Server.Multitenancy;
 using Oblatix.ManicTime.Server.Notifications;
-using Oblatix.ManicTime.Server.Observability;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Bookmarks;
-using Oblatix.ManicTime.Shared.Input.MouseMovement;
-using Oblatix.ManicTime.Shared.Input.MouseMovement.Live;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Teams;
@@ -28,9 +21,9 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    private async Task RemoveAllUserReferences(ServerUser user, CancellationToken cancellationToken)
+    private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
     {
-        using var profilingScope = Profiler.Task(nameof(UserService) + "." + nameof(RemoveAllUserReferences));
+        using var profilingScope = Profiler.Task(nameof(UserService) + "." + nameof(RemoveAllUserReferencesAsync));
 
         {
             // Calls up to the end of this block run in this user's context with the user settings

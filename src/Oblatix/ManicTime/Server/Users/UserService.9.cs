@@ -1,15 +1,8 @@
-using Oblatix.ManicTime.Server.Email.Services;
-using Oblatix.ManicTime.Server.MicroService;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Authentication;
-using Oblatix.ManicTime.Shared.Collections;
 using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Notifications;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.Roles;
-using Oblatix.ManicTime.Shared.UrlGenerator;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Utilities;
 using System;
 using System.Linq;
 using System.Security.Claims;
@@ -22,7 +15,7 @@ namespace Oblatix.ManicTime.Server.Users
 {
     public partial class UserService : IUserService
     {
-        private async Task RenameDuplicateUsernames(CancellationToken cancellationToken)
+        internal async Task RenameDuplicateUsernames(CancellationToken cancellationToken)
         {
             using var _ = Profiler.Task();
 
@@ -37,7 +30,7 @@ namespace Oblatix.ManicTime.Server.Users
                     : null;
 
                 var activeUser = windowsUser is not null
-                    ? usersWithLowerCaseUsername.SingleOrDefault(x => x.Username.Equals(windowsUser, StringComparison.Ordinal)) ?? usersWithLowerCaseUsername[0]
+                    ? usersWithLowerCaseUsername.SingleOrDefault(x => x.Username.Equals(windowsUser.Username, StringComparison.Ordinal)) ?? usersWithLowerCaseUsername[0]
                     : usersWithLowerCaseUsername[0];
 
                 var suffix = 0;

@@ -16,7 +16,6 @@ using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Server.Security.Requirements;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -81,37 +80,7 @@ public partial class UserService : IUserService
 		_assignmentUpdaterFactory = assignmentUpdaterFactory;
 		_timeProvider = timeProvider;
 		_licenseReader = serviceProvider.GetRequiredService<LicenseResolver>();
-	}
-	
-	public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
-	{
-		// Dependent data is cleaned up both before and after the user row is deleted. Assignment
-		// listeners are notified last, once all other references have been removed.
-		_screenshotsDiagnosticsService.OnUserDeleted(userId);
-		await _leaveService.OnUserDeletedAsync(userId, cancellationToken);
-		await _userDatabase.DeleteAsync(userId, cancellationToken);
-		await _serverRoleDatabase.OnUserDeletedAsync(userId, cancellationToken);
-		await _tagCombinationListDatabase.OnUserDeletedAsync(userId, cancellationToken);
-		var assignmentUpdater2 = _assignmentUpdaterFactory.CreateServerUpdater();
-		await assignmentUpdater2.OnUserDeletedAsync(userId, AdHocSignalRClient.Instance, cancellationToken);
-    }
-
-	public async Task RemoveAllDeletedUserReferencesAsync(CancellationToken cancellationToken)
-	{
-		var allUsers                  = await _userDatabase.GetAllAsync();
-		var allServerRoles            = await _serverRoleDatabase.GetAllAsync();
-		// A role entry counts as orphaned when its user id no longer matches any user. This check
-		// scans all users for each role member.
-		var allDeletedServerRoleUsers = allServerRoles.SelectMany(serverRole => serverRole.Users.Where(user => allUsers.All(u => u.Id != user.UserId)).Select(user => (role: serverRole, user)))
-		                                              .ToArray();
-		foreach ((ServerRole role, ServerRoleUser user) in allDeletedServerRoleUsers)
-		{
-			await _serverRoleDatabase.RemoveUserFromRoleAsync(role.Id, user.UserId, cancellationToken);
-		}
-
-		var assignmentUpdater = _assignmentUpdaterFactory.CreateServerUpdater();
-		// Assignment listeners are notified even when no role entries were removed.
-		await assignmentUpdater.OnReferencedUsersChangedAsync(AdHocSignalRClient.Instance, DateTime.UtcNow, cancellationToken);
+		_storage = serviceProvider.GetRequiredService<Oblatix.ManicTime.Shared.StartupServices.StorageConfigurationStartupService>();
 	}
 	
 	[SupportedOSPlatform("windows")]
@@ -119,11 +88,11 @@ public partial class UserService : IUserService
 	{
 		foreach (var user in users)
 		{
-			var userPrincipal = _windowsUserFinder.FindUserBySID(user.WindowsNtSid);
+			var userPrincipal = _windowsUserFinder.FindBySecurityId(user.UserKey);
 			if (userPrincipal == null)
 			{
 				var displayName = user.WindowsAccount ?? user.Username;
-				_logger.LogWarning("Failed to get AD info on {UserDisplayName}: User with SID={SID} not found in Active Directory.", displayName, user.WindowsNtSid);
+				_logger.LogWarning("Failed to get AD info on {UserDisplayName}: User with SID={SID} not found in Active Directory.", displayName, user.UserKey);
 				continue;
 			}
 
@@ -185,7 +154,7 @@ public partial class UserService : IUserService
 			
 			if (!wasChanged)
 			{
-				await _userDatabase.SetAsync(updatedUser, cancellationToken);
+				await _userDatabase.SaveAsync(updatedUser, cancellationToken);
 			}	
 		}
 	}
@@ -193,7 +162,7 @@ public partial class UserService : IUserService
 	[SupportedOSPlatform("windows")]
 	public async Task RenameDuplicateUsernamesAsync(CancellationToken cancellationToken)
 	{
-		var allUsers             = await _userDatabase.GetAllAsync();
+		var allUsers             = await _userDatabase.GetAllUsersAsync(cancellationToken);
 		// Grouping is by the stored username only. Pending renames are not considered until the
 		// second pass below.
 		var duplicateUsers = allUsers.GroupBy(user => user.Username).Where(group => group.Count() > 1).ToDictionary(group => group.Key, group => group.ToArray());
@@ -202,7 +171,7 @@ public partial class UserService : IUserService
 		{
 			foreach (var user in usersWithDuplicateUsername)
 			{
-				var userPrincipal = await _windowsUserFinder.FindUserBySIDAsync(user.WindowsNtSid);
+				var userPrincipal = _windowsUserFinder.FindBySecurityId(user.UserKey);
 				string? latestUsername;
 				if (userPrincipal != null)
 				{
@@ -210,7 +179,7 @@ public partial class UserService : IUserService
 				}
 				else
 				{
-					_logger.LogWarning("Failed to get latest username from AD for user {Username} with SID={SID}.", user.Username, user.WindowsNtSid);
+					_logger.LogWarning("Failed to get latest username from AD for user {Username} with SID={SID}.", user.Username, user.UserKey);
 					latestUsername = user.Username;
 				}
 
@@ -235,13 +204,13 @@ public partial class UserService : IUserService
 							},
 						],
 					};
-					await _userDatabase.SetAsync(tempUserInfo, cancellationToken);
+					await _userDatabase.SaveAsync(tempUserInfo, cancellationToken);
 				}
 			}
 
 			// All users use latest AD username, however, duplicated username detection does not take
 			// Renamed username into account. Need to pick one and rename other.
-			var usersWithRequestedUsername = (await _userDatabase.GetAllAsync())
+			var usersWithRequestedUsername = (await _userDatabase.GetAllUsersAsync(cancellationToken))
 				.Where(user => user.Username == duplicateUsername || user.Usernames.Any(savedName => savedName.RenameUsername == duplicateUsername))
 				.ToArray();
 
@@ -254,7 +223,7 @@ public partial class UserService : IUserService
 			// the database returns them in.
 			var userWhoKeepsDuplicatedUsername = usersWithRequestedUsername[0];
 
-			foreach (var serverUser in usersWithRequestedUsername.Where(user => user.Id != userWhoKeepsDuplicatedUsername.Id))
+			foreach (var serverUser in usersWithRequestedUsername.Where(user => user.UserId != userWhoKeepsDuplicatedUsername.UserId))
 			{
 				ServerUser updatedUser;
 				
@@ -274,7 +243,7 @@ public partial class UserService : IUserService
 				else
 				{
 					// 1 person has duplicated username from AD. Rename.
-					var userIdString   = serverUser.Id.ToString();
+					var userIdString   = serverUser.UserId.ToString();
 					// The user id makes the new name unique within this group. For example, user
 					// 42 named "jsmith" becomes "jsmith (42)".
 					var newUsername    = duplicateUsername + " (" + userIdString + ")";
@@ -304,75 +273,9 @@ public partial class UserService : IUserService
 					};
 				}
 				
-				await _userDatabase.SetAsync(updatedUser, cancellationToken);
+				await _userDatabase.SaveAsync(updatedUser, cancellationToken);
 			}
 		}
-	}
-
-	public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)
-	{
-		var users = new List<ServerUser>();
-		foreach (var userSource in userSources)
-		{
-			var (user, _) = await GetOrCreateUserAsync(userSource, cancellationToken);
-			users.Add(user);
-		}
-		return users.ToArray();
-	}
-
-	public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource, CancellationToken cancellationToken)
-	{
-		// A single service-wide lock serialises every lookup and create, so two requests for the
-		// same identity in this process cannot both create a user.
-		using (await _getOrCreateUserLock.LockAsync())
-		{
-			var existing = await GetAsync(userSource, cancellationToken);
-			if (existing != null)
-			{
-				return new GetOrCreateUserResult(existing, WasCreatedNow: false);
-			}
-			else
-			{
-				try
-				{
-					var createUserResultantUser = await CreateUserAsync(userSource, cancellationToken);
-					return new GetOrCreateUserResult(createUserResultantUser, WasCreatedNow: true);
-				}
-				catch (Exception e) when (e.IsContraintCausedByConcurrentWrite(out var constraintName))
-				{
-					var existingAfterException = await GetAsync(userSource, cancellationToken);
-					if (existingAfterException != null)
-					{
-						_logger.LogError(
-							e, "User was not found but could not be created because user with the same identification had probably been created in between. " +
-							   "Constraint name: {ConstraintName}. Identification: {UserSource}",
-							constraintName, userSource);
-						return new GetOrCreateUserResult(existingAfterException, WasCreatedNow: false);
-					}
-					else
-					{
-						// The constraint failed but no user matches this source. This means
-						// another record holds the identifier under a different lookup key.
-						throw new ManicTimeException("User with that ID cannot be created because one with the same identifier already exists. Please delete it or change user Windows account.", e);
-					}
-				}
-			}
-		}
-	}
-
-	public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-	{
-		var foundUser =  userSource switch
-		{
-			ManicTimeCredentials manicTimeCredentials => await _userDatabase.GetFirstOrDefaultAsync(user => user.Id == manicTimeCredentials.Id ||
-			                                                                                                 user.IsLocalPersonalAccount && user.Username == manicTimeCredentials.Username, cancellationToken),
-			WindowsIdentity windowsIdentity           => await _userDatabase.GetFirstOrDefaultAsync(user => user.WindowsNtSid == windowsIdentity.NtSid, cancellationToken),
-			ClientClaim clientClaim                   => await _userDatabase.GetFirstOrDefaultAsync(user => user.WindowsNtSid == clientClaim.NtSid, cancellationToken),
-			RequestOriginIdentity requestOriginClaim  => await _userDatabase.GetFirstOrDefaultAsync(user => user.WindowsNtSid == requestOriginClaim.NtSid, cancellationToken),
-			LocalPersonalAccount localPersonalAccount => await _userDatabase.GetFirstOrDefaultAsync(user => user.Username == localPersonalAccount.Username, cancellationToken),
-			_                                       => throw new ArgumentOutOfRangeException(nameof(userSource), userSource, message: null),
-		};
-		return foundUser;
 	}
 
 	public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
@@ -381,7 +284,7 @@ public partial class UserService : IUserService
 
 		// Existing users are read before the insert so that the very first user created on the
 		// server can be detected.
-		var existingUsers      = await _userDatabase.GetAllAsync();
+		var existingUsers      = await _userDatabase.GetAllUsersAsync(cancellationToken);
 		// The "primary team" is simply the first team returned. New users get it as their primary
 		// team.
 		var primaryTeam        = (await _teamDatabase.GetAllAsync()).FirstOrDefault();
@@ -395,22 +298,22 @@ public partial class UserService : IUserService
 		// through a team member.
 		if (existingUsers.None())
 		{
-			await _serverRoleDatabase.AddUserToRoleAsync(ServerRoleId.FullAdmin.ToRoleId(), result.Id, cancellationToken);
+			await _serverRoleDatabase.AddUserToRoleAsync(ServerRoleId.FullAdmin.ToRoleId(), result.UserId, cancellationToken);
 		}
 		else if (primaryTeamMembers != null && primaryTeamMembers.Any())
 		{
 			// Leave and timeline setup for the new user is copied from the first member of the
 			// primary team.
-			await _leaveService.AddToTeamAsync(primaryTeamMembers[0].UserId, result.Id, cancellationToken);
-			await _timelineService.OnUsersChangedAsync(AdHocSignalRClient.Instance,primaryTeamMembers[0].UserId, result.Id, cancellationToken);
+			await _leaveService.AddToTeamAsync(primaryTeamMembers[0].UserId, result.UserId, cancellationToken);
+			await _timelineService.OnUsersChangedAsync(AdHocSignalRClient.Instance,primaryTeamMembers[0].UserId, result.UserId, cancellationToken);
 		}
 
 		// Default annual leave is only granted when the user has no annual leave record yet.
-		if (await _annualLeaveDatabase.GetAsync(result.Id, cancellationToken) == null)
+		if (await _annualLeaveDatabase.GetAsync(result.UserId, cancellationToken) == null)
 		{
 			// The leave calls run in a context scope for the new user, so they act as if that user
 			// made the request.
-			var requestOriginatingUserConnectionContextScope = _userContextScopeFactory.CreateScopeFromConnection(result.Id);
+			var requestOriginatingUserConnectionContextScope = _userContextScopeFactory.CreateScopeFromConnection(result.UserId);
 
 			// The current year is taken from local time, so around New Year it may differ from the
 			// UTC year.
@@ -424,7 +327,7 @@ public partial class UserService : IUserService
 					var getSingleUserAnnualLeaveRequest = new GetSingleUserAnnualLeaveRequest()
 					{
 						Year       = currentYear,
-						UserId     = result.Id,
+						UserId     = result.UserId,
 						LeaveTypes = [annualLeaveTypeId],
 					};
 					await requestOriginatingUserConnectionContextScope.RunRequestAsync($@"{nameof(UserService)}.{nameof(CreateUserAsync)}", cancellationToken, async cancellationToken =>
@@ -432,7 +335,7 @@ public partial class UserService : IUserService
 						var currentAnnualLeaveDays = (await _leaveService.GetSingleUserAnnualLeaveAsync(getSingleUserAnnualLeaveRequest, requestOriginatingUserConnectionContextScope, cancellationToken)).AnnualLeaveDays;
 						var assignAnnualLeaveDaysToTheUserRequest = new SingleUserAnnualLeave
 						{
-							UserId = result.Id,
+							UserId = result.UserId,
 							Year = currentYear,
 							LeaveTypes = [
 								currentAnnualLeaveDays with
@@ -447,30 +350,6 @@ public partial class UserService : IUserService
 				}
 			}
 		}
-
-		return result;
-	}
-
-	public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-	{
-		var result = await _userDatabase.SetLockAsync(user, isLocked: false, cancellationToken);
-		return result;
-	}
-
-	public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-	{
-		var result = await _userDatabase.SetLockAsync(user, isLocked: true, cancellationToken);
-		return result;
-	}
-
-	public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken = default)
-	{
-		var oldUser = await _userDatabase.GetAsync((ManicTimeUserId)userId, cancellationToken);
-
-		var result = await _userDatabase.SetPrimaryTeamAsync(userId, primaryTeamId, cancellationToken);
-		// The user as it was before the change is stored on the request context, so later handlers
-		// can compare it with the updated user.
-		RequestOriginatingUserContextHolder.RequestOriginatingUserContext.OldUser = oldUser;
 
 		return result;
 	}

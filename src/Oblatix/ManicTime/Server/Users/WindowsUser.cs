@@ -31,6 +31,11 @@ namespace Oblatix.ManicTime.Server.Users
             _getUserDetailsBySidAsync = getUserDetailsBySidAsync;
         }
 
+        public WindowsUser(WindowsUserId windowsUserId)
+            : this(windowsUserId.SecurityId, null, new WindowsUserFinder().GetUserDetailsAsync)
+        {
+        }
+
         public static WindowsUser Create(WindowsIdentity windowsIdentity, Func<string, CancellationToken, Task<UserDetails>> getUserDetailsBySidAsync = null)
         {
             if (windowsIdentity == null)
@@ -59,5 +64,19 @@ namespace Oblatix.ManicTime.Server.Users
 
             return await task.ConfigureAwait(false);
         }
+
+        public Task<UserDetails> GetUserDetailsAsync() => GetUserDetailsAsync(TimeSpan.FromSeconds(30), CancellationToken.None);
+
+        /// <summary>The account name without its domain.</summary>
+        public string GetUsername() => Username?.Split('\\')[^1];
+
+        /// <summary>The "DOMAIN\name" form.</summary>
+        public string GetFullAccountName() => Username;
+
+        public string GetFirstName() => GetUserDetailsAsync().GetAwaiter().GetResult()?.FirstName;
+
+        public string GetLastName() => GetUserDetailsAsync().GetAwaiter().GetResult()?.LastName;
+
+        public string GetEmail() => GetUserDetailsAsync().GetAwaiter().GetResult()?.Email;
     }
 }

@@ -82,7 +82,7 @@ namespace Oblatix.ManicTime.Server.Users
                     {
                         // An empty DisplayName falls back to the account name, so a found user
                         // normally carries a name.
-                        return new UserDetails(user.DisplayName ?? user.Name, user.EmailAddress);
+                        return new UserDetails(user.DisplayName ?? user.Name, user.EmailAddress) { FirstName = user.GivenName, LastName = user.Surname };
                     }
                 }
             }

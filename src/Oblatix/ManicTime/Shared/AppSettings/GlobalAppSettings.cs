@@ -21,6 +21,12 @@ public class GlobalAppSettings
 
     public string FilePath { get; }
 
+    /// <summary>The "leave" settings.</summary>
+    public SettingsSection<LeaveSettings> Leave => new(this, "leave");
+
+    /// <summary>The "webAccess" settings.</summary>
+    public WebAccessSettings WebAccess => GetSnapshot().Get<WebAccessSettings>("webAccess") ?? new();
+
     public IGlobalAppSettingsSnapshot GetSnapshot() => new GlobalAppSettingsSnapshot(this, _data, []);
 
     /// <summary>The given scopes, innermost last, over the global one unless scopesOnly.</summary>
@@ -159,10 +165,17 @@ public sealed class GlobalAppSettingsUpdater : GlobalAppSettingsSnapshot, IDispo
         _settings = settings;
     }
 
-    public void Set<T>(string key, T value)
+    public void Set<T>(string key, T value) => Set(ScopeObject(Scopes.LastOrDefault(), true)!, key, value);
+
+    /// <summary>Reads a key of the global scope, whatever the updater's scopes.</summary>
+    public T? GetGlobal<T>(string key) => Find(Data, key) is { Type: not JTokenType.Null } value ? value.ToObject<T>() : default;
+
+    /// <summary>Sets a key of the global scope, whatever the updater's scopes.</summary>
+    public void SetGlobal<T>(string key, T value) => Set(Data, key, value);
+
+    private static void Set<T>(JObject current, string key, T value)
     {
         var parts = key.Split('.');
-        var current = ScopeObject(Scopes.LastOrDefault(), true)!;
         foreach (var part in parts[..^1])
         {
             if (current[part] is not JObject next)
@@ -174,6 +187,16 @@ public sealed class GlobalAppSettingsUpdater : GlobalAppSettingsSnapshot, IDispo
     }
 
     public Task CommitAsync(CancellationToken cancellationToken = default) => _settings.CommitAsync(Data, cancellationToken);
+
+    /// <summary>The top-level keys of the innermost scope.</summary>
+    public string[] GetAllRootKeys() => ScopeObject(Scopes.LastOrDefault(), false)?.Properties().Select(p => p.Name).Where(n => Scopes.Length > 0 || n != "scopes").ToArray() ?? [];
+
+    /// <summary>Deletes a dotted key from the innermost scope.</summary>
+    public void Delete(string key, DeleteOptions options)
+    {
+        if (Find(ScopeObject(Scopes.LastOrDefault(), false), key) is { Parent: JProperty property })
+            property.Remove();
+    }
 
     public void Dispose()
     {

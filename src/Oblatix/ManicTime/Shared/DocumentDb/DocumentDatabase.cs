@@ -28,6 +28,49 @@ public class DocumentDatabase(StorageConfigurationStartupService storage)
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 
+    public async Task<T?> GetAsync<T>(string collection, string id, CancellationToken cancellationToken = default)
+    {
+        await using var connection = storage.OpenConnection();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT Json FROM Documents WHERE Collection = $collection AND Id = $id";
+        command.Parameters.AddWithValue("$collection", collection);
+        command.Parameters.AddWithValue("$id", id);
+        return await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) is string json ? JsonConvert.DeserializeObject<T>(json) : default;
+    }
+
+    public async Task<T[]> GetAllAsync<T>(string collection, CancellationToken cancellationToken = default)
+    {
+        await using var connection = storage.OpenConnection();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT Json FROM Documents WHERE Collection = $collection ORDER BY rowid";
+        command.Parameters.AddWithValue("$collection", collection);
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+        var result = new List<T>();
+        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+            result.Add(JsonConvert.DeserializeObject<T>(reader.GetString(0))!);
+        return result.ToArray();
+    }
+
+    public async Task DeleteAsync(string collection, string id, CancellationToken cancellationToken = default)
+    {
+        await using var connection = storage.OpenConnection();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "DELETE FROM Documents WHERE Collection = $collection AND Id = $id";
+        command.Parameters.AddWithValue("$collection", collection);
+        command.Parameters.AddWithValue("$id", id);
+        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>The next free whole-number id of a collection.</summary>
+    public async Task<int> NextIdAsync(string collection, CancellationToken cancellationToken = default)
+    {
+        await using var connection = storage.OpenConnection();
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COALESCE(MAX(CAST(Id AS INTEGER)), 0) + 1 FROM Documents WHERE Collection = $collection";
+        command.Parameters.AddWithValue("$collection", collection);
+        return Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false));
+    }
+
     public async IAsyncEnumerable<DocumentMetadata> GetMetadataAsync(string collection, DocumentQuery query, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         await using var connection = storage.OpenConnection();

@@ -11,6 +11,11 @@ public static class Profiler
 
     public static IDisposable NewTask(string name) => new TaskScope(name);
 
+    public static IDisposable Task([System.Runtime.CompilerServices.CallerMemberName] string name = "", string? id = null) =>
+        NewTask(id == null ? name : name + "(" + id + ")");
+
+    public static IDisposable TaskWithId(int id, [System.Runtime.CompilerServices.CallerMemberName] string name = "") => Task(name, id.ToString());
+
     private sealed class TaskScope(string name) : IDisposable
     {
         private readonly Stopwatch _stopwatch = Stopwatch.StartNew();

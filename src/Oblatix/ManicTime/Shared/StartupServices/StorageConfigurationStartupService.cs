@@ -11,6 +11,12 @@ public class StorageConfigurationStartupService : IStartupService
 {
     private const string Schema = """
         CREATE TABLE IF NOT EXISTS Documents (Collection TEXT NOT NULL, Id TEXT NOT NULL, Json TEXT NOT NULL, UpdatedUtcTime TEXT NOT NULL, PRIMARY KEY (Collection, Id));
+        CREATE TABLE IF NOT EXISTS Timelines (TimelineKey TEXT PRIMARY KEY, UserId INTEGER NOT NULL, SchemaName TEXT NOT NULL, DeviceDisplayName TEXT);
+        CREATE TABLE IF NOT EXISTS TimelineSegments (Id INTEGER PRIMARY KEY, TimelineKey TEXT NOT NULL, UserId INTEGER NOT NULL, Data TEXT);
+        CREATE TABLE IF NOT EXISTS OpenTimelines (TimelineKey TEXT NOT NULL, UserId INTEGER NOT NULL, OpenedUtcTime TEXT);
+        CREATE TABLE IF NOT EXISTS CustomWorkTimeSettings (Id INTEGER PRIMARY KEY, UserId INTEGER NOT NULL);
+        CREATE TABLE IF NOT EXISTS CustomWorkDays (Id INTEGER PRIMARY KEY, CustomWorkTimeSettingsId INTEGER NOT NULL, DayOfWeek INTEGER, Hours REAL);
+        CREATE TABLE IF NOT EXISTS CustomWorkTimeSettingsCustomWorkPeriod (Id INTEGER PRIMARY KEY, CustomWorkTimeSettingsId INTEGER NOT NULL, StartDate TEXT, EndDate TEXT);
         """;
 
     private readonly Lazy<string> _connectionString;

@@ -1,0 +1,17 @@
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Server.Screenshots;
+
+/// <summary>The screenshots on disk: one folder a user under the screenshots folder.</summary>
+public class ScreenshotsDiagnosticsService(GlobalAppSettings settings)
+{
+    public string ScreenshotsDir => Path.Combine(settings.GetSnapshot().DataDir(), "Screenshots");
+
+    public Task DeleteScreenshotsForUserAsync(string userId, CancellationToken cancellationToken)
+    {
+        var dir = Path.Combine(ScreenshotsDir, userId);
+        if (Directory.Exists(dir))
+            Directory.Delete(dir, recursive: true);
+        return Task.CompletedTask;
+    }
+}
