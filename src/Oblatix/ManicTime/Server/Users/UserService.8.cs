@@ -69,6 +69,7 @@ public partial class UserService : IUserService
         }
 
         await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        await RemoveCustomWorkTimesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
         // Delete all screenshots for the user
         await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
