@@ -1,8 +1,5 @@
-using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.StartupServices;
-using Server.Shell;
 using Xunit;
 
 namespace Server.Tests;
@@ -12,28 +9,15 @@ public class StartTests
     [Fact]
     public async Task WebHostControllerAnswersHttpAndCreatesItsFolders()
     {
-        var settings = TestSettings.Create();
-        var snapshot = settings.GetSnapshot();
-        var logger = new FileLoggerWriter(snapshot.LogsDir());
-        ApplicationLog.Initialize(logger);
-        var controller = new WebHostController(settings, logger, () => TimeSpan.Zero);
-
-        var url = controller.Initialize<Startup>(new ServerStartupArguments(), [], start: true);
-        try
+        var server = new TestServer();
+        using (server)
         {
-            Assert.StartsWith("http://127.0.0.1:", url);
-            using var client = new HttpClient();
-            var response = await client.GetAsync(url + "/unknown");
-            Assert.Equal(System.Net.HttpStatusCode.NotFound, response.StatusCode);
-            Assert.True(File.Exists(Path.Combine(snapshot.DataDir(), "server.db")));
-        }
-        finally
-        {
-            controller.Stop("test");
-            controller.Shutdown();
+            Assert.StartsWith("http://127.0.0.1:", server.Url);
+            Assert.Equal(System.Net.HttpStatusCode.NotFound, (await server.Client.GetAsync("/unknown")).StatusCode);
+            Assert.True(File.Exists(Path.Combine(server.Settings.GetSnapshot().DataDir(), "server.db")));
         }
 
-        Assert.Contains("Application stopped.", File.ReadAllText(logger.FilePath));
+        Assert.Contains("Application stopped.", File.ReadAllText(server.Logger.FilePath));
     }
 
     [Fact]

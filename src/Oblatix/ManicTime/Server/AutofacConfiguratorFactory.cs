@@ -2,7 +2,9 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.Authentication.ManicTime;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.Links;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
 using Oblatix.ManicTime.Server.Multitenancy;
 using Oblatix.ManicTime.Server.Notifications;
@@ -51,9 +53,13 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<StorageConfigurationStartupService>().AsSelf().As<IStartupService>().SingleInstance();
         builder.RegisterType<ScreenshotStorageConfigurationService>().As<IStartupService>().SingleInstance();
         builder.RegisterType<DocumentDatabase>().SingleInstance();
-        builder.Populate(new ServiceCollection().AddLogging(logging => logging.AddProvider(new FileLoggerWriter(_settings.GetSnapshot().LogsDir()))));
+        builder.Populate(new ServiceCollection());
+        builder.RegisterInstance(LoggerFactory.Create(logging => logging.AddProvider(new FileLoggerWriter(_settings.GetSnapshot().LogsDir())))).As<ILoggerFactory>();
+        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>));
         builder.RegisterModule<AutofacRegistrationModule>();
         builder.RegisterModule<LicensingModule>();
+        builder.RegisterModule<ManicTimeAuthenticationModule>();
+        builder.RegisterModule<LinksModule>();
         builder.RegisterType<DocumentVersionSigner>().SingleInstance();
         if (_settings.GetSnapshot().MultitenancyEnabled())
             builder.RegisterType<CloudWebCatApiKeyProvider>().As<IWebCatApiKeyProvider>().SingleInstance();
@@ -77,6 +83,9 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
         builder.RegisterType<PasswordHasher>().SingleInstance();
         builder.RegisterType<TokenGenerator>().SingleInstance();
-        return new AutofacServiceProvider(builder.Build());
+        IContainer? container = null;
+        builder.Register(_ => container!).As<IContainer>().ExternallyOwned();
+        container = builder.Build();
+        return new AutofacServiceProvider(container);
     }
 }

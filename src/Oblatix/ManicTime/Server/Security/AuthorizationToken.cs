@@ -9,6 +9,12 @@ public class AuthorizationToken(IReadOnlySet<Operation> operations)
     public IReadOnlySet<Operation> Operations { get; } = operations;
 
     public bool IsAuthorized(Operation operation) => Operations.Contains(operation);
+
+    public void AssertAuthorized(Operation operation)
+    {
+        if (!IsAuthorized(operation))
+            throw new AuthorizationException(operation);
+    }
 }
 
 public enum Operation

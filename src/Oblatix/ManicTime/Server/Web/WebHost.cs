@@ -33,7 +33,7 @@ public sealed class WebHost(ILifetimeScope container, IGlobalAppSettingsSnapshot
                 .ConfigureServices(services =>
                 {
                     var parts = services.AddControllers().PartManager.ApplicationParts;
-                    foreach (var assembly in additionalControllerAssemblies)
+                    foreach (var assembly in additionalControllerAssemblies.Append(typeof(WebHost).Assembly).Where(a => parts.OfType<AssemblyPart>().All(p => p.Assembly != a)))
                         parts.Add(new AssemblyPart(assembly));
                 })
                 .UseStartup(_ => (TStartup)ActivatorUtilities.CreateInstance(new AutofacServiceProvider(container), typeof(TStartup))))

@@ -8,7 +8,7 @@ namespace Oblatix.ManicTime.Shared.Logging;
 /// </summary>
 public sealed class FileLoggerWriter : ILoggerProvider
 {
-    private readonly object _syncRoot = new();
+    private static readonly object SyncRoot = new();
 
     public FileLoggerWriter(string logsDir)
     {
@@ -19,7 +19,7 @@ public sealed class FileLoggerWriter : ILoggerProvider
 
     public void Write(string level, string message)
     {
-        lock (_syncRoot)
+        lock (SyncRoot)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
             File.AppendAllText(FilePath, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {level} {message}{Environment.NewLine}");

@@ -1,5 +1,4 @@
 using Oblatix.ManicTime.Server.Security;
-using Oblatix.ManicTime.Shared.SingleUser.Licensing;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.DependencyInjection;
@@ -38,7 +37,7 @@ public class LicenseController : Controller
             return null;
 
         // A trial exposes only its day limit as the quantity. Name, key and dates are left out.
-        if (info.Scope.Kind == LicenseType.Trial)
+        if (info.Scope.Kind == LicenseKind.Default)
             return new LicenseViewModel
             {
                 LicenseType = "trial",
@@ -68,7 +67,7 @@ public class LicenseController : Controller
         try
         {
             // Surrounding whitespace is stripped from both inputs. Null inputs stay null.
-            var checkResult = _licenseDataProvider.GetLicenseInfo(licenseName?.Trim(), licenseKey?.Trim());
+            var checkResult = _licenseDataProvider.GetLicenseStatus(licenseName?.Trim(), licenseKey?.Trim());
             if (checkResult == null)
             {
                 return LicenseCheckResult.InvalidLicenseKey;
