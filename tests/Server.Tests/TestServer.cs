@@ -5,6 +5,9 @@ using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Logging;
 using Server.Shell;
 
+// The application log is one for the process, so servers under test run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Server.Tests;
 
 /// <summary>The program's own web host, started as Program starts it, on a free port of 127.0.0.1.</summary>

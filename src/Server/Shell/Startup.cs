@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
+using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Web;
@@ -12,7 +13,7 @@ namespace Server.Shell;
 
 /// <summary>
 /// The web host's pipeline: controllers with the Newtonsoft JSON formatter, routing, bearer-token
-/// authentication, authorization; a failed AssertAuthorized is answered with 403.
+/// authentication, authorization; a failed AssertAuthorized is answered with 403, a NotFoundException with 404.
 /// </summary>
 public class Startup(IContainer container)
 {
@@ -40,6 +41,10 @@ public class Startup(IContainer container)
             catch (AuthorizationException) when (!context.Response.HasStarted)
             {
                 context.Response.StatusCode = StatusCodes.Status403Forbidden;
+            }
+            catch (NotFoundException) when (!context.Response.HasStarted)
+            {
+                context.Response.StatusCode = StatusCodes.Status404NotFound;
             }
         });
         app.UseAuthorization();

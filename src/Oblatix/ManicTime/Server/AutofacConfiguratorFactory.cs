@@ -12,7 +12,9 @@ using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Teams;
 using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Server.Users.Filtering;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -83,6 +85,8 @@ public class AutofacConfiguratorFactory
         builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
         builder.RegisterType<PasswordHasher>().SingleInstance();
         builder.RegisterType<TokenGenerator>().SingleInstance();
+        builder.RegisterType<TeamMembersChecker>();
+        builder.RegisterType<VisibleUsersChecker>();
         IContainer? container = null;
         builder.Register(_ => container!).As<IContainer>().ExternallyOwned();
         container = builder.Build();

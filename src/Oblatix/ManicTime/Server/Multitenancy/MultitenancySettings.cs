@@ -4,8 +4,8 @@ using Oblatix.ManicTime.Shared.Multitenancy;
 namespace Oblatix.ManicTime.Server.Multitenancy;
 
 /// <summary>"multitenancy.enabled" and "multitenancy.applicationMode" (Standard unless set).</summary>
-public class MultitenancySettings(IGlobalAppSettingsSnapshot settings) : IMultitenancySettings
+public class MultitenancySettings(GlobalAppSettings settings) : IMultitenancySettings
 {
-    public bool Enabled => settings.MultitenancyEnabled();
-    public ApplicationMode ApplicationMode => settings.Get<ApplicationMode?>("multitenancy.applicationMode") ?? ApplicationMode.Standard;
+    public bool Enabled => settings.GetSnapshot().MultitenancyEnabled();
+    public ApplicationMode ApplicationMode => settings.GetSnapshot().Get<ApplicationMode?>("multitenancy.applicationMode") ?? ApplicationMode.Standard;
 }

@@ -1,11 +1,12 @@
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Screenshots.Settings;
 
 namespace Oblatix.ManicTime.Server.Screenshots;
 
-/// <summary>The screenshots on disk: one folder a user under the screenshots folder.</summary>
+/// <summary>The screenshots on disk: one folder a user under the screenshots folder (the settings' folder, or Screenshots in the data folder).</summary>
 public class ScreenshotsDiagnosticsService(GlobalAppSettings settings)
 {
-    public string ScreenshotsDir => Path.Combine(settings.GetSnapshot().DataDir(), "Screenshots");
+    public string ScreenshotsDir => settings.GetSnapshot().GetScreenshotsSettings().Dir ?? Path.Combine(settings.GetSnapshot().DataDir(), "Screenshots");
 
     public Task DeleteScreenshotsForUserAsync(string userId, CancellationToken cancellationToken)
     {

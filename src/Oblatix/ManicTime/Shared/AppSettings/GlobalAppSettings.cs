@@ -173,6 +173,8 @@ public sealed class GlobalAppSettingsUpdater : GlobalAppSettingsSnapshot, IDispo
     /// <summary>Sets a key of the global scope, whatever the updater's scopes.</summary>
     public void SetGlobal<T>(string key, T value) => Set(Data, key, value);
 
+    private static readonly Newtonsoft.Json.JsonSerializer CamelCase = Newtonsoft.Json.JsonSerializer.Create(new() { ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver() });
+
     private static void Set<T>(JObject current, string key, T value)
     {
         var parts = key.Split('.');
@@ -183,7 +185,7 @@ public sealed class GlobalAppSettingsUpdater : GlobalAppSettingsSnapshot, IDispo
             current = next;
         }
 
-        current[parts[^1]] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
+        current[parts[^1]] = value == null ? JValue.CreateNull() : JToken.FromObject(value, CamelCase);
     }
 
     public Task CommitAsync(CancellationToken cancellationToken = default) => _settings.CommitAsync(Data, cancellationToken);

@@ -2,7 +2,8 @@ using Oblatix.ManicTime.Shared.DocumentDb;
 
 namespace Oblatix.ManicTime.Shared.Teams;
 
-public record TeamMember(int UserId);
+/// <summary>A member of a team, for all its environments unless one is named; a manager oversees the others.</summary>
+public record TeamMember(int UserId, string? EnvironmentId = null, bool IsManager = false);
 
 /// <summary>A team and its members.</summary>
 public record Team(int Id, string Name, TeamMember[] Members)
