@@ -140,7 +140,7 @@ public class UserDeletionTests
 
         await Get<UserService>().DeleteTimelinesOnlyAsync(user, CancellationToken.None);
 
-        Assert.Equal([(other, "other-timeline")], (await Get<ITimelineService>().GetTimelinesAsync(CancellationToken.None)).Select(t => (t.UserId, t.TimelineKey)));
+        Assert.Equal([(other, "other-timeline")], (await Get<ITimelineService>().GetTimelinesAsync(CancellationToken.None)).Select(t => (t.OwnerId, t.TimelineKey)));
         Assert.Equal((0L, 0L), (await CountAsync("TimelineSegments", user), await CountAsync("OpenTimelines", user)));
         Assert.Single(await Get<IUserDatabase>().GetUsersAsync(CancellationToken.None, user));
     }

@@ -94,7 +94,7 @@ public partial class UserService : IUserService
         CancellationToken cancellationToken)
     {
         var timelines = (await _timelineService.GetTimelinesAsync(cancellationToken).ConfigureAwait(false))
-            .Where(t => t.UserId == userId);
+            .Where(t => t.OwnerId == userId);
 
         foreach (var timeline in timelines)
         {

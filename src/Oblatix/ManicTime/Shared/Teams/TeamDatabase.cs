@@ -1,3 +1,4 @@
+using System.Reactive.Subjects;
 using Oblatix.ManicTime.Shared.DocumentDb;
 
 namespace Oblatix.ManicTime.Shared.Teams;
@@ -11,16 +12,22 @@ public record Team(int Id, string Name, TeamMember[] Members)
     public Team RemoveMember(int userId) => this with { Members = Members.Where(m => m.UserId != userId).ToArray() };
 }
 
+/// <summary>A team was saved.</summary>
+public record TeamSaved(Team Team);
+
 public record TeamDatabaseQuery
 {
     /// <summary>No condition: every team.</summary>
     public static readonly TeamDatabaseQuery Empty = new();
 }
 
-/// <summary>Teams as documents of the "teams" collection, by id.</summary>
+/// <summary>Teams as documents of the "teams" collection, by id; each save is raised on Saved.</summary>
 public class TeamDatabase(DocumentDatabase documentDatabase)
 {
     private const string Collection = "teams";
+    private readonly Subject<TeamSaved> _saved = new();
+
+    public IObservable<TeamSaved> Saved => _saved;
 
     public Task<Team[]> GetAllAsync(CancellationToken cancellationToken = default) => documentDatabase.GetAllAsync<Team>(Collection, cancellationToken);
 
@@ -34,6 +41,7 @@ public class TeamDatabase(DocumentDatabase documentDatabase)
         if (team.Id == 0)
             team = team with { Id = await documentDatabase.NextIdAsync(Collection, cancellationToken).ConfigureAwait(false) };
         await documentDatabase.PutAsync(Collection, team.Id.ToString(), team, cancellationToken).ConfigureAwait(false);
+        _saved.OnNext(new TeamSaved(team));
         return team;
     }
 }
