@@ -10,7 +10,10 @@ using Server.Shell;
 
 namespace Server.Tests;
 
-/// <summary>The program's own web host, started as Program starts it, on a free port of 127.0.0.1.</summary>
+/// <summary>
+/// The program's own web host, started as Program starts it, on a free port of 127.0.0.1, with the
+/// test assembly's controllers as additional controllers.
+/// </summary>
 internal sealed class TestServer : IDisposable
 {
     public TestServer(GlobalAppSettings? settings = null)
@@ -21,7 +24,7 @@ internal sealed class TestServer : IDisposable
         Logger = new FileLoggerWriter(Settings.GetSnapshot().LogsDir());
         ApplicationLog.Initialize(Logger);
         Controller = new WebHostController(Settings, Logger, () => TimeSpan.Zero);
-        Url = Controller.Initialize<Startup>(new ServerStartupArguments(), [], start: true)!;
+        Url = Controller.Initialize<Startup>(new ServerStartupArguments(), [typeof(TestServer).Assembly], start: true)!;
         Client = new HttpClient { BaseAddress = new Uri(Url) };
     }
 

@@ -4,6 +4,7 @@ using System.ServiceProcess;
 using Oblatix.ManicTime.Server;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.ConsoleWriting;
 using Oblatix.ManicTime.Shared.Logging;
 
 namespace Server.Shell;
@@ -13,6 +14,8 @@ public static class Program
     public static void Main(string[] args)
     {
         var arguments = ServerStartupArguments.Parse(args);
+        if (arguments.JsonConsole)
+            ConsoleWriter.Output = new JsonSerializedConsoleWriterOutput();
         var settings = new GlobalAppSettings(arguments.SettingsFile);
         CipherKeyLoader.LoadKey();
         CipherKeyLoader.LoadIv();
@@ -42,7 +45,7 @@ public static class Program
         });
 
         var url = controller.Initialize<Startup>(arguments, [], start: true);
-        Console.WriteLine("Listening on " + url);
+        ConsoleWriter.Info("Listening on " + url);
         controller.Stop(stopReason.Task.Result);
         controller.Shutdown();
     }

@@ -5,15 +5,21 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.FileProviders;
 using Oblatix.ManicTime.Server;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Oblatix.ManicTime.Server.AppInsights;
 using Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg;
+using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Server.Shell;
 
 /// <summary>
-/// The web host's pipeline: controllers with the Newtonsoft JSON formatter, routing, bearer-token
-/// authentication, authorization; a failed AssertAuthorized is answered with 403, a NotFoundException with 404.
+/// The web host's pipeline: request logging, telemetry sampling, controllers with the Newtonsoft
+/// JSON formatter, routing, bearer-token authentication, UI requests, authorization; a failed AssertAuthorized is answered with 403, a NotFoundException with 404.
 /// </summary>
 public class Startup(IContainer container)
 {
@@ -23,14 +29,31 @@ public class Startup(IContainer container)
         services.AddAuthentication(BearerTokenDefaults.AuthenticationScheme).AddBearerToken();
         services.AddAuthorization();
         services.AddContainerKeyRepository(container);
+        services.Configure<AppInsightsSamplingSettings>(options =>
+        {
+            if (container.Resolve<GlobalAppSettings>().GetSnapshot().Get<JObject>("appInsights.sampling") is { } sampling)
+                new JsonSerializer().Populate(sampling.CreateReader(), options);
+        });
+        services.AddApplicationInsightsTelemetry(options =>
+        {
+            // No connection string and no Azure look-ups: nothing leaves this machine.
+            options.ConnectionString = null;
+            options.EnableQuickPulseMetricStream = false;
+            options.EnableAzureInstanceMetadataTelemetryModule = false;
+            options.EnableAppServicesHeartbeatTelemetryModule = false;
+            options.EnableHeartbeat = false;
+        });
     }
 
     public void Configure(IApplicationBuilder app)
     {
         if (Directory.Exists(FileServer.RootDir))
             app.UseFileServer(new FileServerOptions { FileProvider = new PhysicalFileProvider(FileServer.RootDir) });
+        app.UseMiddleware<RequestLoggingMiddleware>();
+        app.ConfigureAppInsights();
         app.UseRouting();
         app.UseAuthentication();
+        app.UseUi();
         app.UseMiddleware<RopcgResponseMiddleware>();
         app.Use(async (context, next) =>
         {

@@ -111,7 +111,7 @@ public class WebHostController
 
         try
         {
-            Console.WriteLine("ManicTime Server " + SystemInfo.Current.ApplicationVersionString + " started.");
+            ConsoleWriter.Info("ManicTime Server " + SystemInfo.Current.ApplicationVersionString + " started.");
             
             StorageConfigurationStartupService.DefaultProviderName = "SQLite";
             ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
@@ -146,7 +146,7 @@ public class WebHostController
     {
         if (!System.IO.Directory.Exists(dir))
         {
-            System.Console.WriteLine("Creating directory: {0}", dir);
+            ConsoleWriter.Info("Creating directory: " + dir);
             System.IO.Directory.CreateDirectory(dir);
         }
     }
