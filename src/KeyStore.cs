@@ -38,21 +38,7 @@ internal static class KeyStore
     internal static void xcn(RSACryptoServiceProvider key, XmlReader reader, string elementName) => key.FromXmlString(reader.ReadElementString(elementName));
 
     /// <summary>Writes bytes as text over the key alphabet, five bits a character.</summary>
-    internal static string xcs(byte[] data, CryptoContext chars)
-    {
-        var text = new System.Text.StringBuilder();
-        int buffer = 0, bits = 0;
-        foreach (var b in data)
-        {
-            buffer = (buffer << 8) | b;
-            for (bits += 8; bits >= 5; bits -= 5)
-                text.Append(KeyAlphabet[(buffer >> (bits - 5)) & 31]);
-        }
-
-        if (bits > 0)
-            text.Append(KeyAlphabet[(buffer << (5 - bits)) & 31]);
-        return text.ToString();
-    }
+    internal static string xcs(byte[] data, CryptoContext chars) => Oblatix.ManicTime.Shared.Utils.Base32.ConvertToString(data, KeyAlphabet);
 
     /// <summary>Reads text over the key alphabet back into bytes; a character outside it throws.</summary>
     internal static byte[] xct(string text, CryptoContext chars)
