@@ -17,7 +17,7 @@ public class AuthorizationTokenAccessor(IHttpContextAccessor httpContextAccessor
     {
         get
         {
-            if (!int.TryParse(httpContextAccessor.HttpContext?.User.FindFirst(UserClaimsValues.UserIdClaimType)?.Value, out var userId))
+            if (httpContextAccessor.HttpContext?.User.GetUserId() is not { } userId)
                 return AuthorizationToken.NotSet;
             var roles = serverRoleDatabase.GetAllAsync().GetAwaiter().GetResult().Where(r => r.UserIds.Contains(userId));
             return roles.Any(r => r.Id == ServerRoleId.FullAdmin.ToRoleId())

@@ -10,11 +10,12 @@ public interface IUserAccessor
     ServerUser User { get; }
 }
 
-/// <summary>The user of the request's user-id claim.</summary>
+/// <summary>The user of the current user context, else of the request's user-id claim.</summary>
 public class UserAccessor(IHttpContextAccessor httpContextAccessor, IUserDatabase userDatabase) : IUserAccessor
 {
     public ServerUser User =>
-        int.TryParse(httpContextAccessor.HttpContext?.User.FindFirst(UserClaimsValues.UserIdClaimType)?.Value, out var userId)
+        UserContext.Current?.User
+        ?? (httpContextAccessor.HttpContext?.User.GetUserId() is { } userId
             ? userDatabase.GetUsersAsync(CancellationToken.None, userId).GetAwaiter().GetResult().Single()
-            : throw new InvalidOperationException("No user is signed in.");
+            : throw new InvalidOperationException("No user is signed in."));
 }
