@@ -93,6 +93,18 @@ public class TeamsAndTimelinesTests
     }
 
     [Fact]
+    public async Task TheFirstTeamMadeStaysFirstWhenSavedAgain()
+    {
+        var hal = await UserAsync("hal");
+        var x = await Get<TeamDatabase>().SaveAsync(new Team(0, "X", [new TeamMember(hal)]), CancellationToken.None);
+        await Get<TeamDatabase>().SaveAsync(new Team(0, "Y", [new TeamMember(hal)]), CancellationToken.None);
+        await Get<TeamDatabase>().SaveAsync(x with { Name = "X2" }, CancellationToken.None);
+
+        await Get<PrimaryTeamUpdater>().UpdateAsync(CancellationToken.None);
+        Assert.Equal(x.Id, await PrimaryTeamOfAsync(hal));
+    }
+
+    [Fact]
     public void GroupingByPrimaryTeamDropsItemsWithoutUserTeamOrKnownTeam()
     {
         var team = new Team(1, "Team", []);

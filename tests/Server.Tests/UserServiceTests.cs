@@ -31,7 +31,9 @@ public class UserServiceTests
 
         Assert.Equal(users[0].UserId, users[1].UserId);
         Assert.Equal(("ALICE", "alice@example.com"), (users[0].DisplayName, users[0].Email));
-        Assert.Equal([true, true, false], users.Skip(1).Select(u => u.Active));
+        Assert.Equal([true, false, false], users.Skip(1).Select(u => u.Active));
+        Assert.True((await Users.GetOrCreateUserAsync(WindowsSource("S-4", "dan"), CancellationToken.None)).CreateNew);
+        Assert.False((await Users.GetOrCreateUserAsync(WindowsSource("S-4", "dan"), CancellationToken.None)).CreateNew);
         await Assert.ThrowsAsync<UserNotFoundException>(() => Users.GetOrCreateUserAsync(new ManicTimeUser("nobody"), CancellationToken.None));
     }
 
@@ -73,9 +75,10 @@ public class UserServiceTests
     public async Task UserDetailsChange()
     {
         var ann = await CreateUnlockedAsync("ann");
-        await Users.ChangeUserEmailAsync(ann.UserId, "ann@example.com", CancellationToken.None);
+        await Users.ChangeUserEmailAsync(ann.UserId, "Ann@Example.com", CancellationToken.None);
         var changed = (await Database.GetUsersAsync(CancellationToken.None, ann.UserId)).Single();
-        Assert.Equal(("ann@example.com", "ann@example.com"), (changed.Username, changed.UserKey));
+        Assert.Equal(("Ann@Example.com", "ann@example.com"), (changed.Username, changed.UserKey));
+        Assert.NotNull(await Users.GetAsync(new ManicTimeUser("Ann@Example.com"), CancellationToken.None));
         await Assert.ThrowsAsync<Oblatix.ManicTime.Server.NotFoundException>(() => Users.ChangeUserEmailAsync(99, "x", CancellationToken.None));
 
         var invited = await Users.CreateUserAsync(new ManicTimeUser("invited", lockSecret: "lock"), CancellationToken.None);
@@ -93,10 +96,9 @@ public class UserServiceTests
     public async Task LicenceLimitAndAllowedOperations()
     {
         var admin = await CreateUnlockedAsync("admin");
-        Assert.True(await Users.IsUserCountBelowLicenseLimitAsync());
+        Assert.False(await Users.IsUserCountBelowLicenseLimitAsync());
         Assert.False(await Users.CanAddUserAsync(CancellationToken.None));
         var other = await CreateUnlockedAsync("other");
-        Assert.False(await Users.IsUserCountBelowLicenseLimitAsync());
 
         var operations = await Users.GetAllowedOperationsAsync(other, admin.UserId);
         Assert.Equal([ServerUserOperation.Edit, ServerUserOperation.ChangePassword, ServerUserOperation.Archive, ServerUserOperation.Delete], operations.Order());
@@ -105,9 +107,9 @@ public class UserServiceTests
         Assert.False(await Users.CheckAllowedOperationsAsync(admin, admin.UserId, ServerUserOperation.Archive));
 
         var archived = await Database.SaveAsync(other.Archive(), CancellationToken.None);
-        Assert.True(await Users.CheckAllowedOperationsAsync(archived, admin.UserId, ServerUserOperation.Unarchive));
-        await CreateUnlockedAsync("third");
         Assert.False(await Users.CheckAllowedOperationsAsync(archived, admin.UserId, ServerUserOperation.Unarchive));
+        await Database.SaveAsync(admin.Archive(), CancellationToken.None);
+        Assert.True(await Users.CheckAllowedOperationsAsync(archived, admin.UserId, ServerUserOperation.Unarchive));
     }
 
     [Fact]

@@ -38,10 +38,10 @@ namespace Oblatix.ManicTime.Server.Users
             await Init(cancellationToken);
             var allUsers = await GetServerUsersAsync(cancellationToken);
             var limit = _licenseReader.Resolve()?.Options.DayLimit ?? 1;
-            // True while active, non-deleted users do not exceed the limit. With 10 such users and
-            // a limit of 10 it is still true.
+            // True while active, non-deleted users are fewer than the limit. With 10 such users and
+            // a limit of 10 it is false.
             var usersCount = allUsers.Where(s => s.Active).Where(s => !s.Deleted).Count();
-            return usersCount <= limit;
+            return usersCount < limit;
         }
 
         public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(

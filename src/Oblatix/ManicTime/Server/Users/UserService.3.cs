@@ -26,7 +26,7 @@ namespace Oblatix.ManicTime.Server.Users
             switch (toUpdate.UserType)
             {
                 case "ManicTime":
-                    toUpdate = toUpdate.Update(email, toUpdate.DisplayName, email, null);
+                    toUpdate = toUpdate.Update(email, toUpdate.DisplayName, email.ToLowerInvariant(), null);
                     break;
                 case "Windows":
                     toUpdate = toUpdate.Update(toUpdate.Username, toUpdate.DisplayName, toUpdate.UserKey, email);

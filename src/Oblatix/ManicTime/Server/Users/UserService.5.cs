@@ -76,7 +76,7 @@ public partial class UserService : IUserService
 
                 dbUser = await _userDatabase.SaveAsync(dbUser, cancellationToken).ConfigureAwait(false);
 
-                return new GetOrCreateUserResult(dbUser, false);
+                return new GetOrCreateUserResult(dbUser, true);
             }
         }
         else if (dbUser.Username != (userSource.Username ?? ""))
@@ -85,7 +85,7 @@ public partial class UserService : IUserService
             dbUser = await _userDatabase.SaveAsync(dbUser.Update(username: userSource.Username ?? "", name: dbUser.DisplayName, userKey: dbUser.UserKey), cancellationToken).ConfigureAwait(false);
         }
 
-        return new GetOrCreateUserResult(dbUser, createNew: true);
+        return new GetOrCreateUserResult(dbUser, createNew: false);
     }
 
     public async Task<ServerUser[]> GetOrCreateUsersAsync(IEnumerable<IUserSource> userSources, CancellationToken cancellationToken)

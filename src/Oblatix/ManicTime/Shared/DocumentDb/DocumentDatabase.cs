@@ -19,7 +19,7 @@ public class DocumentDatabase(StorageConfigurationStartupService storage)
 {
     public async Task PutAsync<T>(string collection, string id, T document, CancellationToken cancellationToken = default)
     {
-        await using var command = Command("INSERT OR REPLACE INTO Documents (Collection, Id, Json, UpdatedUtcTime) VALUES ($collection, $id, $json, $updated)", collection, id);
+        await using var command = Command("INSERT INTO Documents (Collection, Id, Json, UpdatedUtcTime) VALUES ($collection, $id, $json, $updated) ON CONFLICT (Collection, Id) DO UPDATE SET Json = excluded.Json, UpdatedUtcTime = excluded.UpdatedUtcTime", collection, id);
         command.Parameters.AddWithValue("$json", JsonConvert.SerializeObject(document));
         command.Parameters.AddWithValue("$updated", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
