@@ -21,7 +21,7 @@ public class RemainingPartsTests
         var admin = await server.ClientForAsync("admin", "pw");
 
         Assert.Equal("true", await (await admin.PostAsync("/ui-api/requests/PingUiRequest", null)).Content.ReadAsStringAsync());
-        Assert.Equal("true", await (await admin.PostAsync("/ui-api/requests/Unknown", null)).Content.ReadAsStringAsync());
+        Assert.Equal("false", await (await admin.PostAsync("/ui-api/requests/Unknown", null)).Content.ReadAsStringAsync());
         Assert.Equal("false", await (await server.Client.PostAsync("/ui-api/requests/PingUiRequest", null)).Content.ReadAsStringAsync());
     }
 
@@ -29,6 +29,7 @@ public class RemainingPartsTests
     public async Task RequestLoggingLogsExactlyTheMatchingRequests()
     {
         using var server = new TestServer();
+        var caller = server.Client;
         async Task<bool> LoggedAsync(object settings, string path, params (string, string)[] headers)
         {
             using (var updater = await server.Settings.GetUpdaterAsync())
@@ -42,7 +43,7 @@ public class RemainingPartsTests
             var request = new HttpRequestMessage(HttpMethod.Get, path) { Headers = { { "X-Request-ID", "1" } } };
             foreach (var (name, value) in headers)
                 request.Headers.Add(name, value);
-            await server.Client.SendAsync(request);
+            await caller.SendAsync(request);
             return File.ReadAllLines(server.Logger.FilePath).Any(line => line.Contains($"Request GET {path} from"));
         }
 
@@ -57,19 +58,18 @@ public class RemainingPartsTests
         Assert.False(await LoggedAsync(new { deviceNames = new[] { "pc1" } }, "/d2", ("ManicTime-Env-DeviceSystemName", "pc2")));
         Assert.True(await LoggedAsync(new { environmentIds = new[] { "e1" } }, "/e1", ("ManicTime-Env-EnvironmentId", "e1")));
         Assert.False(await LoggedAsync(new { environmentIds = new[] { "e1" } }, "/e2"));
+
+        caller = await server.ClientForAsync("admin", "pw");
+        Assert.True(await LoggedAsync(new { paths = new[] { "/ui-api/license/check" } }, "/ui-api/license/check"));
+        Assert.Contains(File.ReadAllLines(server.Logger.FilePath), line => line.Contains("Request GET /ui-api/license/check from") && line.Contains(": 500"));
     }
 
     [Fact]
-    public async Task SamplingSettingsBuildTheTelemetryChain()
+    public async Task SamplingSettingsDecideWhatIsKept()
     {
-        using var sampled = new TestServer(TestSettings.Create(new { appInsights = new { sampling = new { percentage = 10, excludedCategories = new[] { "Important" } } } }));
-        var chain = JArray.Parse(await sampled.Client.GetStringAsync("/test/telemetry")).Select(t => (string)t!).ToList();
-        Assert.True(chain.IndexOf(nameof(ExtendedSamplingTelemetryProcessor)) is >= 0 and var extended && extended < chain.IndexOf("SamplingTelemetryProcessor"));
-
-        using var plain = new TestServer(TestSettings.Create(new { appInsights = new { sampling = new { percentage = 10 } } }));
-        chain = JArray.Parse(await plain.Client.GetStringAsync("/test/telemetry")).Select(t => (string)t!).ToList();
-        Assert.Contains("SamplingTelemetryProcessor", chain);
-        Assert.DoesNotContain(nameof(ExtendedSamplingTelemetryProcessor), chain);
+        using var server = new TestServer(TestSettings.Create(new { appInsights = new { sampling = new { percentage = 10, excludedCategories = new[] { "Important" } } } }));
+        Assert.InRange(int.Parse(await server.Client.GetStringAsync("/test/telemetry/other")), 30, 300);
+        Assert.Equal("1000", await server.Client.GetStringAsync("/test/telemetry/important.things"));
     }
 
     [Fact]

@@ -18,7 +18,7 @@ public class SignInTests
     public async Task WithoutTokenTheAnswerLinksToTheTokenEndpoint()
     {
         using var server = new TestServer();
-        var response = await server.Client.GetAsync("/ui-api/license");
+        var response = await server.Client.SendAsync(new HttpRequestMessage(HttpMethod.Get, "/ui-api/license") { Headers = { { "Accept", "application/json, text/json" } } });
 
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
         var link = JObject.Parse(await response.Content.ReadAsStringAsync())["links"]![0]!;

@@ -1,12 +1,12 @@
 using System.Dynamic;
-using Microsoft.AspNetCore.Http;
+using System.Net;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server;
-using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.LegacyTimelines;
 using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.Resources;
 using Oblatix.ManicTime.Server.Users;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
@@ -19,7 +19,10 @@ namespace Server.Tests;
 
 public class TeamsAndTimelinesTests
 {
-    private readonly IServiceProvider _services = TestContainer.Create(TestSettings.Create());
+    private readonly GlobalAppSettings _settings = TestSettings.Create();
+    private readonly IServiceProvider _services;
+
+    public TeamsAndTimelinesTests() => _services = TestContainer.Create(_settings);
 
     private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
 
@@ -119,32 +122,24 @@ public class TeamsAndTimelinesTests
     [Fact]
     public async Task TimelineIsMergedIntoItsOwnersServerTagTimeline()
     {
-        var ann = await UserAsync("ann");
-        await TimelineAsync("tags", ann, ChangeLogSchemas.Tag, "a", "b");
-        await TimelineAsync("server", ann, ChangeLogSchemas.ServerTag, "b", "c");
-        await TimelineAsync("apps", ann, ChangeLogSchemas.Application, "x");
-        var bob = await UserAsync("bob");
-        await TimelineAsync("orphan", bob, ChangeLogSchemas.Tag, "z");
-        new HttpContextAccessor().HttpContext = await SignedInAsync(ann);
-        var service = Get<MyTimelinesControllerService>();
+        using var server = new TestServer(_settings);
+        var admin = await server.ClientForAsync("admin", "pw");
+        await TimelineAsync("tags", 1, ChangeLogSchemas.Tag, "a", "b");
+        await TimelineAsync("server", 1, ChangeLogSchemas.ServerTag, "b", "c");
+        await TimelineAsync("apps", 1, ChangeLogSchemas.Application, "x");
+        await TimelineAsync("orphan", 2, ChangeLogSchemas.Tag, "z");
+        Task<HttpResponseMessage> MergeAsync(string key) => admin.PostAsync("/ui-api/myTimelines/merge?timelineKey=" + key, null);
 
-        await service.MergeTimelineIntoServerTagTimelineAsync("tags", CancellationToken.None);
+        Assert.True((await MergeAsync("tags")).IsSuccessStatusCode);
         Assert.Equal(["a", "b", "c"], await TagsOfAsync("server"));
         Assert.Null(await Get<ITimelineService>().GetTimelineAsync("tags"));
 
-        await Assert.ThrowsAsync<NotFoundException>(() => service.MergeTimelineIntoServerTagTimelineAsync("unknown", CancellationToken.None));
-        await Assert.ThrowsAsync<OperationValidationException>(() => service.MergeTimelineIntoServerTagTimelineAsync("orphan", CancellationToken.None));
-        await Assert.ThrowsAsync<OperationValidationException>(() => service.MergeTimelineIntoServerTagTimelineAsync("server", CancellationToken.None));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => service.MergeTimelineIntoServerTagTimelineAsync("apps", CancellationToken.None));
+        Assert.Equal(HttpStatusCode.NotFound, (await MergeAsync("unknown")).StatusCode);
+        var orphan = await MergeAsync("orphan");
+        Assert.Equal((HttpStatusCode.BadRequest, "Server tag timeline for user 2 not found!"), (orphan.StatusCode, await orphan.Content.ReadAsStringAsync()));
+        Assert.Equal("Cannot merge same timeline!", await (await MergeAsync("server")).Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.InternalServerError, (await MergeAsync("apps")).StatusCode);
         Assert.NotNull(await Get<ITimelineService>().GetTimelineAsync("apps"));
-    }
-
-    /// <summary>A request of that user, made full admin.</summary>
-    private async Task<DefaultHttpContext> SignedInAsync(int userId)
-    {
-        await Get<Oblatix.ManicTime.Server.Security.ServerRoles.ServerRoleDatabase>().AddUserToRoleAsync("FullAdmin", userId, CancellationToken.None);
-        var identity = new System.Security.Claims.ClaimsIdentity([new(Oblatix.ManicTime.Shared.Authentication.UserClaimsValues.UserIdClaimType, userId.ToString())], "test");
-        return new DefaultHttpContext { User = new(identity) };
     }
 
     [Fact]

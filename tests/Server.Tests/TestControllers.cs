@@ -1,3 +1,6 @@
+using Microsoft.ApplicationInsights;
+using Microsoft.ApplicationInsights.Channel;
+using Microsoft.ApplicationInsights.DataContracts;
 using Microsoft.ApplicationInsights.Extensibility;
 using Microsoft.AspNetCore.Mvc;
 using Oblatix.ManicTime.Shared.Ui;
@@ -15,9 +18,27 @@ public class UiRequestsController : Controller
     public bool Post(string requestName) => User.Identity?.IsAuthenticated == true;
 }
 
-/// <summary>The telemetry processors of the web host, in order.</summary>
+/// <summary>How many of 1000 Information traces of a category, each of its own operation, the web host's telemetry chain keeps.</summary>
 public class TelemetryController(TelemetryConfiguration configuration) : Controller
 {
-    [HttpGet("test/telemetry")]
-    public string[] Get() => configuration.DefaultTelemetrySink.TelemetryProcessors.Select(p => p.GetType().Name).ToArray();
+    [HttpGet("test/telemetry/{category}")]
+    public int Kept(string category)
+    {
+        var channel = new CountingChannel();
+        configuration.DefaultTelemetrySink.TelemetryChannel = channel;
+        var client = new TelemetryClient(configuration);
+        for (var i = 0; i < 1000; i++)
+            client.TrackTrace(new TraceTelemetry("m", SeverityLevel.Information) { Context = { Operation = { Id = i.ToString() } }, Properties = { ["CategoryName"] = category } });
+        return channel.Count;
+    }
+
+    private sealed class CountingChannel : ITelemetryChannel
+    {
+        public int Count;
+        public bool? DeveloperMode { get; set; }
+        public string? EndpointAddress { get; set; }
+        public void Send(ITelemetry item) => Count++;
+        public void Flush() { }
+        public void Dispose() { }
+    }
 }

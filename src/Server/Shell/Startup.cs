@@ -1,5 +1,6 @@
 using Autofac;
 using Microsoft.AspNetCore.Authentication.BearerToken;
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -19,15 +20,18 @@ namespace Server.Shell;
 
 /// <summary>
 /// The web host's pipeline: request logging, telemetry sampling, controllers with the Newtonsoft
-/// JSON formatter, routing, bearer-token authentication, UI requests, authorization; a failed AssertAuthorized is answered with 403, a NotFoundException with 404.
+/// JSON formatter, routing, bearer-token authentication, UI requests, authorization; a failed AssertAuthorized is answered with 403, a NotFoundException with 404, an OperationValidationException with 400 and its message.
 /// </summary>
 public class Startup(IContainer container)
 {
     public void ConfigureServices(IServiceCollection services)
     {
         services.AddControllers().AddNewtonsoftJson();
-        services.AddAuthentication(BearerTokenDefaults.AuthenticationScheme).AddBearerToken();
-        services.AddAuthorization();
+        // No default scheme, not even the only one: a request is authenticated where the default
+        // policy is asked for, by [Authorize] or by a UI request that needs it.
+        AppContext.SetSwitch("Microsoft.AspNetCore.Authentication.SuppressAutoDefaultScheme", true);
+        services.AddAuthentication().AddBearerToken();
+        services.AddAuthorization(options => options.DefaultPolicy = new AuthorizationPolicyBuilder(BearerTokenDefaults.AuthenticationScheme).RequireAuthenticatedUser().Build());
         services.AddContainerKeyRepository(container);
         services.Configure<AppInsightsSamplingSettings>(options =>
         {
@@ -42,6 +46,8 @@ public class Startup(IContainer container)
             options.EnableAzureInstanceMetadataTelemetryModule = false;
             options.EnableAppServicesHeartbeatTelemetryModule = false;
             options.EnableHeartbeat = false;
+            // The appInsights.sampling settings decide what is kept, not the SDK's own sampling.
+            options.EnableAdaptiveSampling = false;
         });
     }
 
@@ -68,6 +74,11 @@ public class Startup(IContainer container)
             catch (NotFoundException) when (!context.Response.HasStarted)
             {
                 context.Response.StatusCode = StatusCodes.Status404NotFound;
+            }
+            catch (OperationValidationException e) when (!context.Response.HasStarted)
+            {
+                context.Response.StatusCode = StatusCodes.Status400BadRequest;
+                await context.Response.WriteAsync(e.Message);
             }
         });
         app.UseAuthorization();

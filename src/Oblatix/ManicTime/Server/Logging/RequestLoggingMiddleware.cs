@@ -18,9 +18,20 @@ public class RequestLoggingMiddleware(RequestDelegate next, GlobalAppSettings se
         if (current == null || !current.Value.Settings.AreEqualTo(requestLoggingSettings))
             _current = current = (requestLoggingSettings, RequestMatcher.Create(() => logger.IsEnabled(LogLevel.Debug), requestLoggingSettings, logger));
 
-        await next(context);
-
-        if (current.Value.Matcher.IsMatch(context))
-            logger.LogInformation("Request {Method} {Path} from {Address}: {StatusCode}", context.Request.Method, context.Request.Path, context.Connection.RemoteIpAddress, context.Response.StatusCode);
+        try
+        {
+            await next(context);
+        }
+        catch when (!context.Response.HasStarted)
+        {
+            // The server answers a request that throws with 500.
+            context.Response.StatusCode = StatusCodes.Status500InternalServerError;
+            throw;
+        }
+        finally
+        {
+            if (current.Value.Matcher.IsMatch(context))
+                logger.LogInformation("Request {Method} {Path} from {Address}: {StatusCode}", context.Request.Method, context.Request.Path, context.Connection.RemoteIpAddress, context.Response.StatusCode);
+        }
     }
 }

@@ -57,9 +57,9 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg
                         ""
                     ).Split(',').Select(a => a.Trim());
 
-                    // SingleOrDefault throws if more than one supported media type matches the
-                    // request; with no match the formatter picks its own content type.
-                    if (formatter.SupportedMediaTypes.SingleOrDefault(a => requestedMediaTypes.Any(c => c.Equals(a, StringComparison.OrdinalIgnoreCase))) is { } mt)
+                    // The first supported media type that the request names is used; with no
+                    // match the formatter picks its own content type.
+                    if (formatter.SupportedMediaTypes.FirstOrDefault(a => requestedMediaTypes.Any(c => c.Equals(a, StringComparison.OrdinalIgnoreCase))) is { } mt)
                         wc.ContentType = new StringSegment(mt);
 
                     await formatter.WriteAsync(wc);
