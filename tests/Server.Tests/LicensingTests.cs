@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
 using Xunit;
 
@@ -82,6 +83,15 @@ public class LicensingTests
         }
 
         Assert.Equal("second", await provider.GetApiKeyAsync());
+
+        using (var updater = await settings.GetUpdaterAsync())
+        {
+            updater.Delete("automaticCategoryAssignment.apiKey", DeleteOptions.None);
+            await updater.CommitAsync();
+        }
+
+        Assert.Null(await provider.GetApiKeyAsync());
+        Assert.EndsWith("WebCat API key is not set", File.ReadAllLines(settings.GetSnapshot().LogsDir() + "/server.log")[^1]);
     }
 
     [Fact]

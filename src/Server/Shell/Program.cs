@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.Host.WindowsService;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.ConsoleWriting;
@@ -28,6 +29,7 @@ public static class Program
         if (OperatingSystem.IsWindows() && !Environment.UserInteractive)
         {
             HostEnvironment.Type = HostEnvironmentType.WindowsService;
+            WindowsServiceHelper.Initialize(settings);
             ServiceBase.Run(new WebHostService(controller));
             return;
         }

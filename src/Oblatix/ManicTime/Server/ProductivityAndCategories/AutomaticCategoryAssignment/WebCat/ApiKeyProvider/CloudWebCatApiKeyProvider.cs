@@ -46,7 +46,7 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
                 // quiet.
                 if (_apiKey != previousApiKey)
                 {
-                    _logger.LogInformation(_apiKey == "" ? "WebCat API key is not set" : "WebCat API key has been set");
+                    _logger.LogInformation(string.IsNullOrEmpty(_apiKey) ? "WebCat API key is not set" : "WebCat API key has been set");
                 }
 
                 _refreshApiKey = false;
