@@ -92,6 +92,33 @@ public class UserServiceTests
         Assert.Equal((false, null), (deactivated.Active, deactivated.Token));
     }
 
+#pragma warning disable CA1416 // the directory is a table here, so nothing Windows-only runs.
+    [Fact]
+    public async Task DirectoryUpdateTakesBlankLastNames()
+    {
+        var wanda = await Database.SaveAsync(ServerUser.CreateNew("Windows", "S-10", @"DOMAIN\wanda", "wanda", null), CancellationToken.None);
+        var will = await Database.SaveAsync(ServerUser.CreateNew("Windows", "S-11", @"DOMAIN\will", "will", null), CancellationToken.None);
+        var directory = new TableWindowsUserFinder(new()
+        {
+            ["S-10"] = new UserDetails("Wanda", null) { FirstName = "Wanda", LastName = " " },
+            ["S-11"] = new UserDetails("Will Smith", null) { FirstName = "Will", LastName = "Smith" },
+        });
+
+        await ActivatorUtilities.CreateInstance<UserService>(_services, directory).UpdateUserDetailsFromActiveDirectoryAsync([wanda, will], CancellationToken.None);
+
+        var saved = await Database.GetUsersAsync(CancellationToken.None, wanda.UserId, will.UserId);
+        Assert.Equal(["Wanda", "Will"], saved.OrderBy(u => u.UserId).Select(u => u.FirstName));
+    }
+
+    private sealed class TableWindowsUserFinder(Dictionary<string, UserDetails> table) : IWindowsUserFinder
+    {
+        public WindowsUser Find(string username) => null!;
+
+        public WindowsUser FindBySecurityId(string securityIdentifier) =>
+            new(securityIdentifier, null!, (sid, _) => Task.FromResult(table[sid]));
+    }
+#pragma warning restore CA1416
+
     [Fact]
     public async Task LicenceLimitAndAllowedOperations()
     {

@@ -126,10 +126,8 @@ public partial class UserService : IUserService
 			// "Anna K"), or the AD username when the first name is missing.
 			if (manicTimeUsername.RenameUsername is null && (firstName != user.FirstName || lastName != user.LastName || email != user.Email))
 			{
-				// Substring(0, 1) throws on an empty last name, because the trim above can turn a
-				// blank AD value into "" rather than null.
 				manicTimeUsername.RenameUsername = firstName != null
-					? $"{firstName} {lastName?.Substring(0, 1) ?? ""}"
+					? $"{firstName} {lastName?.Substring(0, Math.Min(1, lastName.Length)) ?? ""}"
 					: username;
 			}
 			
