@@ -69,6 +69,10 @@ public class SettingsEndpointsTests
         await SetAsync(server, "deployment.content", new DeploymentFileDto { Server = new ClientSettingsServerDto { Url = "https://tracking.example", Password = "p" } });
         Assert.Equal("https://tracking.example", (string)JObject.Parse(await admin.GetStringAsync("/ui-api/setup"))["server"]!["url"]!);
         Assert.Equal("https://tracking.example", (string)JObject.Parse(await (await admin.PostAsync("/ui-api/setup", null)).Content.ReadAsStringAsync())["server"]!["url"]!);
+
+        await CreateUserAsync(TestContainer.Create(server.Settings), "user");
+        var user = await server.ClientForAsync("user", "pw");
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.PostAsync("/ui-api/setup", null)).StatusCode);
     }
 
     [Fact]
@@ -83,6 +87,9 @@ public class SettingsEndpointsTests
         Assert.Equal(ClientValidStatus.Valid, await CheckAsync("clientUsername=Admin"));
         Assert.Equal(ClientValidStatus.Locked, await CheckAsync("clientUsername=locked"));
         Assert.Equal(ClientValidStatus.Invalid, await CheckAsync("clientUsername=nobody"));
+        await CreateUserAsync(TestContainer.Create(server.Settings), "user");
+        var user = await server.ClientForAsync("user", "pw");
+        Assert.Equal(HttpStatusCode.Forbidden, (await user.GetAsync("/ui-api/setup/checkUser?clientUsername=Admin")).StatusCode);
         await SetAsync(server, "authentication.type", "Windows");
         Assert.Equal(ClientValidStatus.Invalid, await CheckAsync(@"clientUsername=DOMAIN\bob&updateClientPassword=true&clientPassword=x"));
     }

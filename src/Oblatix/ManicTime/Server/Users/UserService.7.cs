@@ -67,10 +67,11 @@ namespace Oblatix.ManicTime.Server.Users
                     {
                         Assignment assignment = tw.Key;
                         TimelineMappings timeline = tw.Value;
-                        // Keeps only entries that contain at least one rule for a different user.
-                        // An entry whose rules all belong to the removed user is dropped.
+                        // Keeps only entries that contain at least one rule for a different user,
+                        // without the removed user's rules. An entry whose rules all belong to the
+                        // removed user is dropped.
                         ImmutableDictionary<long, ImmutableArray<CategoryRule>> filteredUsers = timeline.UsersCategoryRuleMappings
-                            .Where(a => a.Value.Any(r => r.UserId != user.UserId)).ToImmutableDictionary();
+                            .Where(a => a.Value.Any(r => r.UserId != user.UserId)).ToImmutableDictionary(a => a.Key, a => a.Value.RemoveAll(r => r.UserId == user.UserId));
                         await updater.AddOrUpdateAsync(assignment.UniqueName, timeline.WithCategoryRuleMappings(filteredUsers), cancellationToken)
                             .ConfigureAwait(false);
                     }

@@ -57,7 +57,10 @@ namespace Oblatix.ManicTime.Server.Users
             using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             var task = _getUserDetailsBySidAsync(UserKey, cancellationTokenSource.Token);
             // The timeout is truncated to whole milliseconds. For example, 30 s becomes 30000.
-            if (task != await Task.WhenAny(task, Task.Delay((int)timeout.TotalMilliseconds, cancellationTokenSource.Token)).ConfigureAwait(false))
+            var completedTask = await Task.WhenAny(task, Task.Delay((int)timeout.TotalMilliseconds, cancellationTokenSource.Token)).ConfigureAwait(false);
+            // Stops whichever of the lookup and the delay is still running.
+            cancellationTokenSource.Cancel();
+            if (task != completedTask)
             {
                 return null;
             }

@@ -77,7 +77,7 @@ namespace Oblatix.ManicTime.Server.Users
                 // A new context is opened and disposed for every lookup.
                 using(var context = new PrincipalContext(contextType))
                 {
-                    var user = UserPrincipal.FindByIdentity(context, sid);
+                    using var user = UserPrincipal.FindByIdentity(context, sid);
                     if(user != null)
                     {
                         // An empty DisplayName falls back to the account name, so a found user

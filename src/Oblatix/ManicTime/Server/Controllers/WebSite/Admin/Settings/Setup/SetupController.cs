@@ -66,6 +66,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
             CancellationToken cancellationToken
         )
         {
+            this._authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
             try
             {
                 if (string.IsNullOrEmpty(clientUsername))
@@ -144,6 +145,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
             CancellationToken cancellationToken
         )
         {
+            this._authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
             Response.ContentType = MediaTypes.ApplicationJson;
             Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
