@@ -35,14 +35,14 @@ class DocumentVersionSigner
             var documents = await _documentDatabase.GetMetadataAsync("authenticationTokens", DocumentQuery.All, CancellationToken.None).ToArrayAsync(CancellationToken.None).ConfigureAwait(false);
             // MinBy picks the oldest update time, so the key stays stable while newer tokens are
             // added.
-            var latestDocument = documents.MinBy(a => a.UpdatedUtcTime);
-            var latestUpdateDate = latestDocument?.UpdatedUtcTime;
-            if (latestUpdateDate.HasValue)
+            var oldestDocument = documents.MinBy(a => a.UpdatedUtcTime);
+            var oldestUpdateDate = oldestDocument?.UpdatedUtcTime;
+            if (oldestUpdateDate.HasValue)
             {
                 // Only the calendar day counts. For example, every time on the same UTC day gives
                 // the same DayNumber and therefore the same key.
-                var hashedDate = BitConverter.GetBytes(DateOnly.FromDateTime(latestUpdateDate.Value).DayNumber);
-                _apiKey = Product(hashedDate);
+                var dayNumberBytes = BitConverter.GetBytes(DateOnly.FromDateTime(oldestUpdateDate.Value).DayNumber);
+                _apiKey = Sign(dayNumberBytes);
             }
             else
             {
@@ -57,14 +57,14 @@ class DocumentVersionSigner
         return _apiKey;
     }
 
-    private string Product(byte[] data)
+    private string Sign(byte[] data)
     {
         using var hmacsha256 = new HMACSHA256(Encoding.UTF8.GetBytes(_cookieKey));
 
-        var hashMACdata = hmacsha256.ComputeHash(data);
+        var signature = hmacsha256.ComputeHash(data);
 
         // Format is the Base64 of the 4 day-number bytes, a hyphen, then the Base64 of the 32-byte
         // HMAC. For example, "xxxxxx==-" followed by 44 characters.
-        return Convert.ToBase64String(data) + "-" + Convert.ToBase64String(hashMACdata);
+        return Convert.ToBase64String(data) + "-" + Convert.ToBase64String(signature);
     }
 }

@@ -5,23 +5,23 @@ using System.Text;
 internal static class TripleDesCipher
 {
     private static Func<byte[]>? _getKey;
-    private static Func<byte[]>? _getVI;
+    private static Func<byte[]>? _getIv;
 
     internal static void SetKey(byte[] key)
     {
         _getKey = () => key;
     }
 
-    internal static void SetIv(byte[] vi)
+    internal static void SetIv(byte[] iv)
     {
-        _getVI = () => vi;
+        _getIv = () => iv;
     }
 
     internal static string Encrypt(string text)
     {
         EnsureInitialized();
         using (var des = TripleDES.Create())
-        using (var cryptoTransform = des.CreateEncryptor(_getKey!(), _getVI!()))
+        using (var cryptoTransform = des.CreateEncryptor(_getKey!(), _getIv!()))
         {
             var bytes = System.Text.Encoding.UTF8.GetBytes(text);
             var result = cryptoTransform.TransformFinalBlock(bytes, 0, bytes.Length);
@@ -34,7 +34,7 @@ internal static class TripleDesCipher
     {
         EnsureInitialized();
         using (var des = TripleDES.Create())
-        using (var cryptoTransform = des.CreateDecryptor(_getKey!(), _getVI!()))
+        using (var cryptoTransform = des.CreateDecryptor(_getKey!(), _getIv!()))
         {
             var bytes = Convert.FromBase64String(text);
             var result = cryptoTransform.TransformFinalBlock(bytes, 0, bytes.Length);
@@ -45,7 +45,7 @@ internal static class TripleDesCipher
 
     private static void EnsureInitialized()
     {
-        if (_getKey == null || _getVI == null)
+        if (_getKey == null || _getIv == null)
         {
             throw new System.InvalidOperationException("Crypto constants not set.");
         }

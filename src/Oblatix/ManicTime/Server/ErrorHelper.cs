@@ -21,7 +21,7 @@ public class ErrorHelper
 
     public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
     {
-        var timelineMeta = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+        var timelineMeta = await GetTimelineMetadataAsync(timelineKey, cancellationToken).ConfigureAwait(false);
         if (timelineMeta == null)
         {
             return $"Error on timeline {timelineKey}. {ex}";
@@ -29,7 +29,7 @@ public class ErrorHelper
         return $"Error on timeline {timelineMeta.Item1}, {timelineMeta.Item2}, {timelineMeta.Item3}, {timelineMeta.Item4}. {ex}";
     }
 
-    private async Task<Tuple<string, string, string, string>?> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+    private async Task<Tuple<string, string, string, string>?> GetTimelineMetadataAsync(string timelineKey, CancellationToken cancellationToken)
     {
         try
         {

@@ -61,10 +61,10 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
             }
         }
 
-        public static string GetTextDataFromActivity(string schemaName, string entityTypeName, int? relactedActivityId,
+        public static string GetTextDataFromActivity(string schemaName, string entityTypeName, int? relatedActivityId,
             string activityNotes, ExpandoObject other)
         {
-            return GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+            return GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
         }
 
         public static string GetTextDataFromGroup(string schemaName, string entityTypeName, ExpandoObject other)

@@ -25,12 +25,12 @@ public class RequestMatcher(
             logAllDebugRequests: requestLoggingSettings.LogAllDebugRequests,
             addresses: requestLoggingSettings.Addresses == null
                 ? null
-                : requestLoggingSettings.Addresses.Select(ipAdress => {
-                    if (IPAddress.TryParse(ipAdress, out var ip)) {
+                : requestLoggingSettings.Addresses.Select(ipAddress => {
+                    if (IPAddress.TryParse(ipAddress, out var ip)) {
                         return ip;
                     }
 
-                    logger.LogWarning("Invalid IP address {address}. It will be ignored", ipAdress);
+                    logger.LogWarning("Invalid IP address {address}. It will be ignored", ipAddress);
 
                     return null;
                 }).OfType<IPAddress>().ToHashSet(),
@@ -71,8 +71,8 @@ public class RequestMatcher(
 
     private bool MatchHeader(HttpContext context, string headerName, IReadOnlySet<string>? headerValues) {
         return headerValues == null
-            || (context.Request.Headers.TryGetValue(headerName, out var deviceName)
-                && headerValues.Contains(deviceName.ToString())
+            || (context.Request.Headers.TryGetValue(headerName, out var headerValue)
+                && headerValues.Contains(headerValue.ToString())
             );
     }
 }

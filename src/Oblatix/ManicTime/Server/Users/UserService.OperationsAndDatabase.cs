@@ -53,7 +53,7 @@ namespace Oblatix.ManicTime.Server.Users
             // operations are decided.
             var allUsers = (await GetServerUsersAsync(cancellationToken)).Where(u => !u.Deleted)
                 .ToList();
-            var limitReached = await IsUserCountBelowLicenseLimitAsync(cancellationToken);
+            var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken);
 
             // Maps each team of the current user to its position. ToDictionary throws if the same
             // team appears twice, and likewise for roles below.
@@ -73,10 +73,10 @@ namespace Oblatix.ManicTime.Server.Users
             var result = new Dictionary<int, IReadOnlySet<ServerUserOperation>>();
             foreach (var serverUser in users)
             {
-                var operations = SetOperations(limitReached, cancellationToken, user, allUsers, teamIndex, rolesIndex,
+                var operations = GetOperations(isUserCountBelowLicenseLimit, cancellationToken, user, allUsers, teamIndex, rolesIndex,
                     serverUser);
                 // Keyed by user Id. A user passed twice keeps the set from its last occurrence.
-                result[serverUser.UserId] = operations.Where(o => o.Allowed).Select(o => o.Operation).ToHashSet();;
+                result[serverUser.UserId] = operations.Where(o => o.Allowed).Select(o => o.Operation).ToHashSet();
             }
 
             return result;
@@ -90,7 +90,7 @@ namespace Oblatix.ManicTime.Server.Users
             var current = await GetServerUserAsync(currentUserId, cancellationToken);
             var allUsers = (await GetServerUsersAsync(cancellationToken)).Where(u => !u.Deleted)
                 .ToList();
-            var limitReached = await IsUserCountBelowLicenseLimitAsync(cancellationToken);
+            var isUserCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken);
 
             var teamIndex = current.GetTeams()
                 .Select((team, index) => new
@@ -105,7 +105,7 @@ namespace Oblatix.ManicTime.Server.Users
                 })
                 .ToDictionary(a => a.Role, a => a.Index);
 
-            var operations = SetOperations(limitReached, cancellationToken, current, allUsers, teamIndex, rolesIndex,
+            var operations = GetOperations(isUserCountBelowLicenseLimit, cancellationToken, current, allUsers, teamIndex, rolesIndex,
                 user);
             // Builds the same inputs as GetAllowedOperationsAsync for one user, so both answer
             // alike for the same pair of users.
@@ -178,7 +178,7 @@ DELETE FROM CustomWorkTimeSettings WHERE UserId = @UserId;
         }
 
         /// <summary>Each operation on the user, and whether the current user may do it.</summary>
-        private IEnumerable<(ServerUserOperation Operation, bool Allowed)> SetOperations(bool isUserCountBelowLicenseLimit, CancellationToken cancellationToken,
+        private IEnumerable<(ServerUserOperation Operation, bool Allowed)> GetOperations(bool isUserCountBelowLicenseLimit, CancellationToken cancellationToken,
             ServerUser currentUser, List<ServerUser> allUsers, Dictionary<int, int> teamIndex, Dictionary<Oblatix.ManicTime.Server.Security.ServerRoles.ServerRole, int> rolesIndex, ServerUser user)
         {
             var allowed = new UserAllowedOperationsBuilder(_globalAppSettings.GetSnapshot().AuthenticationType(), currentUser.UserId, isUserCountBelowLicenseLimit).GetAllowedOperations(user);

@@ -141,16 +141,14 @@ public partial class UserService : IUserService
 				Usernames = manicTimeUsernames.ToArray(),
 			};
 			
-			// Despite its name, wasChanged is true when nothing differs from the stored user, so
-			// the save below runs only when at least one field changed.
-			var wasChanged = user.WindowsAccount == updatedUser.WindowsAccount &&
+			var isUnchanged = user.WindowsAccount == updatedUser.WindowsAccount &&
 				user.FirstName          == updatedUser.FirstName &&
 				user.LastName           == updatedUser.LastName &&
 				user.Email              == updatedUser.Email &&
 				user.Username           == updatedUser.Username &&
 				user.Usernames.SequenceEqual(updatedUser.Usernames);
 			
-			if (!wasChanged)
+			if (!isUnchanged)
 			{
 				await _userDatabase.SaveAsync(updatedUser, cancellationToken);
 			}	

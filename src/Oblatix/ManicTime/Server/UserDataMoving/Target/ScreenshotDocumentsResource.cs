@@ -18,9 +18,9 @@ namespace Oblatix.ManicTime.Server.UserDataMoving.Target
         /// <summary>
         /// Copies the values as given, with no validation.
         /// </summary>
-        public static ScreenshotDocumentsResource Create(string OpenIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence)
+        public static ScreenshotDocumentsResource Create(string openIdConnectUserId, string environmentId, DateTimeOffset screenshotTime, long sequence)
         {
-            return new ScreenshotDocumentsResource { OpenIdConnectUserId = OpenIdConnectUserId, EnvironmentId = environmentId, ScreenshotTime = screenshotTime, Sequence = sequence };
+            return new ScreenshotDocumentsResource { OpenIdConnectUserId = openIdConnectUserId, EnvironmentId = environmentId, ScreenshotTime = screenshotTime, Sequence = sequence };
         }
     }
 }
