@@ -23,10 +23,9 @@ internal static class TripleDesCipher
         using (var des = TripleDES.Create())
         using (var cryptoTransform = des.CreateEncryptor(_getKey!(), _getIv!()))
         {
-            var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+            var bytes = Encoding.UTF8.GetBytes(text);
             var result = cryptoTransform.TransformFinalBlock(bytes, 0, bytes.Length);
-            var value = Convert.ToBase64String(result);
-            return value; 
+            return Convert.ToBase64String(result);
         }
     }
 
@@ -38,8 +37,7 @@ internal static class TripleDesCipher
         {
             var bytes = Convert.FromBase64String(text);
             var result = cryptoTransform.TransformFinalBlock(bytes, 0, bytes.Length);
-            var value = System.Text.Encoding.UTF8.GetString(result);
-            return value;
+            return Encoding.UTF8.GetString(result);
         }
     }
 
@@ -47,7 +45,7 @@ internal static class TripleDesCipher
     {
         if (_getKey == null || _getIv == null)
         {
-            throw new System.InvalidOperationException("Crypto constants not set.");
+            throw new InvalidOperationException("Crypto constants not set.");
         }
     }
 }

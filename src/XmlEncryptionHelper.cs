@@ -47,8 +47,6 @@ internal static class XmlEncryptionHelper
         if (Key == null! || Iv == null!)
             throw new InvalidOperationException("Cryptographic parameters are not provided.");
 
-        byte[]? result;
-
         using var aes = Aes.Create();
         using var enc = aes.CreateEncryptor(Key(), Iv());
         using var outStream = new MemoryStream();
@@ -59,9 +57,7 @@ internal static class XmlEncryptionHelper
             // it.
             xmlStream.FlushFinalBlock();
             outStream.Position = 0;
-            result = outStream.ToArray();
+            return outStream.ToArray();
         }
-
-        return result;
     }
 }

@@ -7,7 +7,7 @@ namespace Oblatix.ManicTime.Server;
 public static class ClientSettingsExtensions
 {
     public static ClientSettingsRecord GetClientSettings(this IGlobalAppSettingsSnapshot settings) =>
-        settings.Get<ClientSettingsRecord>("clientSettings") ?? new ClientSettingsRecord((string?)null);
+        settings.Get<ClientSettingsRecord>("clientSettings") ?? new ClientSettingsRecord(null);
 
     public static void SetClientSettings(this GlobalAppSettingsUpdater updater, ClientSettingsRecord clientSettings) =>
         updater.Set("clientSettings", clientSettings);

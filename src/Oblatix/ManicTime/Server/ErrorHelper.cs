@@ -40,12 +40,11 @@ public class ErrorHelper
             }
             var users = await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId).ConfigureAwait(false);
             var owner = users.SingleOrDefault();
-            var metadata = Tuple.Create(
+            return Tuple.Create(
                 timelineKey,
                 owner == null ? "" : owner.DisplayName,
                 timeline.GetDeviceDisplayName(null),
                 timeline.Schema.Type.Name);
-            return metadata;
         }
         catch (Exception e)
         {

@@ -1,6 +1,7 @@
 using System.Data;
 using Microsoft.Data.Sqlite;
 using Oblatix.ManicTime.Shared.StartupServices;
+using SQLitePCL;
 
 namespace Oblatix.ManicTime.Server.DataBase;
 
@@ -35,7 +36,7 @@ public sealed class SqlDatabase : IAsyncDisposable
         {
             return await command.ExecuteScalarAsync().ConfigureAwait(false) is T value ? value : default;
         }
-        catch (SqliteException e) when (e.SqliteErrorCode is 3 or 5 or 8 or 23)
+        catch (SqliteException e) when (e.SqliteErrorCode is raw.SQLITE_PERM or raw.SQLITE_BUSY or raw.SQLITE_READONLY or raw.SQLITE_AUTH)
         {
             throw new UnauthorizedAccessException(string.Join(" ", insufficientPermissionMessages), e);
         }

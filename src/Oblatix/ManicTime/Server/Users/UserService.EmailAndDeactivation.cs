@@ -48,9 +48,7 @@ namespace Oblatix.ManicTime.Server.Users
             UsersAllowedOperationsBuilder usersOperationBuilder = new UsersAllowedOperationsBuilder(
                 new UserAllowedOperationsBuilder(_globalAppSettings.GetSnapshot().AuthenticationType(), currentUserId, await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false)));
             
-            var isAllowed = usersOperationBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
-            
-            return isAllowed;
+            return usersOperationBuilder.GetAllowedOperations(user).Contains(serverUserOperation);
         }
 
         /// <inheritdoc />

@@ -63,8 +63,7 @@ public partial class UserService : IUserService
         if (authenticationType == "OpenIdConnect" &&
             globalAppSettings.MultitenancyEnabled())
         {
-            var globalAppSettingsUpdater = await _globalAppSettings.GetUpdaterAsync();
-            using var _ = globalAppSettingsUpdater;
+            using var globalAppSettingsUpdater = await _globalAppSettings.GetUpdaterAsync();
             var customWorkTimes = globalAppSettingsUpdater.GetWorkTimeCustomWorkTime();
             var customWorkTimesWithThisUser = customWorkTimes.Where(c => c.GlobalUserId == userId).ToArray();
             if (customWorkTimesWithThisUser.Any())
@@ -76,8 +75,7 @@ public partial class UserService : IUserService
         }
         else
         {
-            var globalAppSettingsUpdater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync();
-            using var _ = globalAppSettingsUpdater;
+            using var globalAppSettingsUpdater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync();
             var customWorkTimes = globalAppSettingsUpdater.GetWorkTimeCustomWorkTime();
             var customWorkTimesWithThisUser = customWorkTimes.Where(c => c.GlobalUserId == userId).ToArray();
             if (customWorkTimesWithThisUser.Any())

@@ -141,8 +141,6 @@ public partial class UserService : IUserService
 
 		user = user.SetPrimaryTeamId(primaryTeamId);
 
-		user = await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-
-		return user;
+		return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
 	}
 }

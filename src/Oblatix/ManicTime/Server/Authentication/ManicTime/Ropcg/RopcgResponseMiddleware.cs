@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server.Authentication.ManicTime.Ropcg
             {
                 // HasStarted must be false, otherwise headers and body are already on the wire and
                 // writing would throw.
-                if (context.Response is var response && response is {StatusCode: 401, HasStarted: false})
+                if (context.Response is {StatusCode: StatusCodes.Status401Unauthorized, HasStarted: false})
                 {
                     var resource = new V3HomeResource()
                     {

@@ -156,13 +156,11 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
                 deploymentFileDto = new DeploymentFileDto();
             }
 
-            var deploymentFileContent = deploymentFileDto;
-
-            var serverSettingsDto = deploymentFileContent.Server;
+            var serverSettingsDto = deploymentFileDto.Server;
 
             if (serverSettingsDto == null)
             {
-                serverSettingsDto = deploymentFileContent.Server = new ClientSettingsServerDto();
+                serverSettingsDto = deploymentFileDto.Server = new ClientSettingsServerDto();
             }
 
             if (serverSettingsDto.Url == null)
@@ -173,7 +171,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
             deploymentFileDto._override = "forbid";
 
             return Json(
-                deploymentFileContent, new JsonSerializerSettings
+                deploymentFileDto, new JsonSerializerSettings
                 {
                     Formatting = Formatting.Indented,
                     NullValueHandling = NullValueHandling.Ignore,
