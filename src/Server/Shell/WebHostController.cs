@@ -97,7 +97,7 @@ public class WebHostController
             throw new InvalidOperationException("Already initialized.");
         }
 
-        System.IO.Directory.SetCurrentDirectory(System.IO.Path.GetDirectoryName(MainAssembly.Current.Location)!);
+        Directory.SetCurrentDirectory(Path.GetDirectoryName(MainAssembly.Current.Location)!);
 
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
@@ -144,10 +144,10 @@ public class WebHostController
 
     private static void EnsureDirectoryExists(string dir)
     {
-        if (!System.IO.Directory.Exists(dir))
+        if (!Directory.Exists(dir))
         {
             ConsoleWriter.Info("Creating directory: " + dir);
-            System.IO.Directory.CreateDirectory(dir);
+            Directory.CreateDirectory(dir);
         }
     }
 }

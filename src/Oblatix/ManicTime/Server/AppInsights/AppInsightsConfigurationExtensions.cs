@@ -16,7 +16,7 @@ public static class AppInsightsConfigurationExtensions
         // A missing percentage or one outside 0–100 leaves sampling off entirely.
         if (settings.Percentage is >= 0 and <= 100D)
         {
-            var builder = app.ApplicationServices.GetService<Microsoft.ApplicationInsights.Extensibility.TelemetryConfiguration>()!.DefaultTelemetrySink.TelemetryProcessorChainBuilder;
+            var builder = app.ApplicationServices.GetService<TelemetryConfiguration>()!.DefaultTelemetrySink.TelemetryProcessorChainBuilder;
             // The category and severity processor has to run before sampling so that it can set
             // the percentage to 100 first.
             if (settings.ExcludedCategories != null || settings.ExcludedMinSeverityLevel != null)

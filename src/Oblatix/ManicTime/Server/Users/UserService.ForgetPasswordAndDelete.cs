@@ -21,7 +21,7 @@ namespace Oblatix.ManicTime.Server.Users;
 public partial class UserService : IUserService
 {
     public async Task<ServerUser> ForgetPasswordAsync(
-		Oblatix.ManicTime.Shared.Users.ManicTimeUser manicTimeUser,
+		ManicTimeUser manicTimeUser,
 		CancellationToken cancellationToken)
 	{
 		using var _ = Profiler.Task("UserService.ForgetPasswordAsync");
@@ -29,7 +29,7 @@ public partial class UserService : IUserService
 		if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret) || !manicTimeUser.PasswordResetDate.HasValue)
 			throw new ArgumentException("ForgetPassword arguments are missing.");
 
-		var serverUsers = await _userDatabase.GetAsync(Shared.Users.UserDatabaseQuery.All
+		var serverUsers = await _userDatabase.GetAsync(UserDatabaseQuery.All
 			.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), cancellationToken).ConfigureAwait(false);
 		var serverUser = serverUsers.SingleOrDefault();
 		if (serverUser == null || !string.IsNullOrEmpty(serverUser.LockSecret))
