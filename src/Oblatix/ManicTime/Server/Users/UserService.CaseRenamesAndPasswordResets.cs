@@ -19,7 +19,7 @@ namespace Oblatix.ManicTime.Server.Users
         {
             using var _ = Profiler.Task();
 
-            foreach (var (username, usersWithLowerCaseUsername) in (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
+            foreach (var (username, usersWithSameUsername) in (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
                 .Where(x => UserAlias.Parse(x.Username).IsEmpty)
                 .GroupBy(x => x.Username, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(x => x.Key, x => x.ToArray())
@@ -30,12 +30,12 @@ namespace Oblatix.ManicTime.Server.Users
                     : null;
 
                 var activeUser = windowsUser is not null
-                    ? usersWithLowerCaseUsername.SingleOrDefault(x => x.Username.Equals(windowsUser.Username, StringComparison.Ordinal)) ?? usersWithLowerCaseUsername[0]
-                    : usersWithLowerCaseUsername[0];
+                    ? usersWithSameUsername.SingleOrDefault(x => x.Username.Equals(windowsUser.Username, StringComparison.Ordinal)) ?? usersWithSameUsername[0]
+                    : usersWithSameUsername[0];
 
                 var suffix = 0;
 
-                foreach (var user in usersWithLowerCaseUsername.Where(x => !ReferenceEquals(x, activeUser)))
+                foreach (var user in usersWithSameUsername.Where(x => !ReferenceEquals(x, activeUser)))
                 {
                     var oldUsername = user.Username + "_old" + (suffix > 0 ? suffix.ToString() : "");
                     await _userDatabase.SaveAsync(user.Update(oldUsername, user.DisplayName, user.UserKey, null), cancellationToken).ConfigureAwait(false);

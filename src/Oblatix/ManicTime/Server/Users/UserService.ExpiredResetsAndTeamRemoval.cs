@@ -33,10 +33,10 @@ namespace Oblatix.ManicTime.Server.Users
                 // TotalDays is fractional, so a reset 1.5 days old is cleared but one 23 hours old
                 // is kept. The comparison uses local time from Clock.System, so the stored date
                 // must be local too.
-                IEnumerable<ServerUser> usersWhoAlreadyResetPassword = users.Where(a => a.PasswordResetSecret != null &&
+                IEnumerable<ServerUser> usersWithExpiredReset = users.Where(a => a.PasswordResetSecret != null &&
                     (!a.PasswordResetDate.HasValue || Clock.System.DateTimeNow().Subtract(a.PasswordResetDate.Value).TotalDays > 1));
-                foreach (var userNeedsToDelete in usersWhoAlreadyResetPassword)
-                    await _userDatabase.SaveAsync(userNeedsToDelete.RemoveResetPassword(), cancellationToken).ConfigureAwait(false);
+                foreach (var user in usersWithExpiredReset)
+                    await _userDatabase.SaveAsync(user.RemoveResetPassword(), cancellationToken).ConfigureAwait(false);
             }
         }
         /// <summary>
